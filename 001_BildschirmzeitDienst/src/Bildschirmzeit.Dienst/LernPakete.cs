@@ -113,7 +113,7 @@ internal class LernPakete
     }
 
     /// <summary>Der Befehl, der die Lerndaten an den Begleiter übergibt.</summary>
-    public Befehl Befehl() => new(BefehlsArt.Lerndaten, null, FuerBegleiter(), false, null, null, null, null, null);
+    public Befehl Befehl() => new(BefehlsArt.LernPakete, null, FuerBegleiter(), false, null, null, null, null, null);
 
     /// <summary>Ein Lern-Paket mit seiner Version.</summary>
     public record Paket(int Version, JsonElement Inhalt);

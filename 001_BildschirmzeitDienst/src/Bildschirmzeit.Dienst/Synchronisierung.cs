@@ -251,7 +251,7 @@ internal partial class Synchronisierung : SicherDienst {
                 return;
             System.IO.File.WriteAllText(TeamGefeiertDatei, woche);
             var bonus = t.GetProperty("bonus").GetInt32();
-            begleiter.Senden(new Befehl(BefehlsArt.TeamfreudeZeigen, "Teamziel geschafft!",
+            begleiter.Senden(new Befehl(BefehlsArt.Effekt, "Teamziel geschafft!",
                 $"Ihr habt zusammen {sterne} Sterne gesammelt – du bekommst {bonus} Bonussterne!"));
             log.LogInformation("Teamziel der Woche erreicht.");
         }
@@ -332,7 +332,7 @@ internal partial class Synchronisierung : SicherDienst {
             überschrift = $"{melden.Count} neue Aufgaben";
             gesichert = string.Join(" · ", melden.Take(3).Select(a => a.Titel)) + (melden.Count > 3 ? " …" : "");
         }
-        begleiter.Senden(new Befehl(BefehlsArt.ElternübungEingetroffen, überschrift, gesichert));
+        begleiter.Senden(new Befehl(BefehlsArt.NeueAufgabe, überschrift, gesichert));
     }
 
     private void AufgabenAntwortenMelden(List<AufgabeInfo> aufgaben) {
@@ -353,7 +353,7 @@ internal partial class Synchronisierung : SicherDienst {
                 var FreudenTexte = new List<string> { $"„{aufgabe.Titel}“ ✓" };
                 if (aufgabe.BonusMinuten > 0) FreudenTexte.Add($"+{aufgabe.BonusMinuten} Min.");
                 if (aufgabe.Sterne > 0) FreudenTexte.Add($"★ {aufgabe.Sterne}");
-                begleiter.Senden(new Befehl(BefehlsArt.TeamfreudeZeigen, "Super gemacht!", string.Join(" · ", FreudenTexte)));
+                begleiter.Senden(new Befehl(BefehlsArt.Effekt, "Super gemacht!", string.Join(" · ", FreudenTexte)));
             }
             else if (aufgabe.Status == "abgelehnt")
                 begleiter.Hinweis("Noch nicht ganz", $"„{aufgabe.Titel}“ wurde nicht bestätigt. Versuch es noch einmal!");
@@ -362,7 +362,7 @@ internal partial class Synchronisierung : SicherDienst {
     }
 
     /// <summary>Die Welt-Antwort des Servers an den Begleiter durchreichen.</summary>
-    private void WeltSenden(JsonElement antwort) => begleiter.Senden(new Befehl(BefehlsArt.AntwortAufWeltstandDienst, null, null, false, null, null, null,
+    private void WeltSenden(JsonElement antwort) => begleiter.Senden(new Befehl(BefehlsArt.WeltStand, null, null, false, null, null, null,
         JsonSerializer.Deserialize<WeltStand>(antwort.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })));
 
     /// <summary>Übrige Spielzeit heute (Eltern-Limit abzüglich dieser und der übrigen Geräte), sonst null.</summary>

@@ -10,6 +10,9 @@ public static class Leitung
 {
     public const string Name = "Bildschirmzeit";
 
+    /// So lange wartet der Begleiter auf den Dienst, bevor er es neu versucht.
+    public const int VerbindungsTimeoutMs = 5000;
+
     /// Eine Nachricht als Zeile.
     public static string AlsZeile<T>(T nachricht) =>
         JsonSerializer.Serialize(nachricht);

@@ -67,7 +67,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
         menü.Items.Add("Mehr Zeit anfragen …", null!, (_, _) => AnfrageOeffnen());
         menü.Items.Add("Spielzeit-Uhr anzeigen", null!, (_, _) => { SpielzeitUhr.HeuteAus = false; uhr.Aktualisieren(); });
         menü.Items.Add(new ToolStripSeparator());
-        menü.Items.Add("Nach Updates suchen", null!, (_, _) => Senden(new Meldung(MeldungsArt.NachUpdate)));
+        menü.Items.Add("Nach Updates suchen", null!, (_, _) => Senden(new Meldung(MeldungsArt.UpdateSuchen)));
         menü.Items.Add(new ToolStripMenuItem("Version " + VersionText) { Enabled = false });
 
         symbol = new NotifyIcon {
@@ -92,12 +92,12 @@ internal sealed class BegleiterKontext : ApplicationContext {
     private async Task VerbindungHalten() {
         while (true) {
             try {
-                using var rohr = new NamedPipeClientStream(".", LeitungsNamen.Rohr, PipeDirection.InOut, PipeOptions.Asynchronous);
-                await rohr.ConnectAsync(LeitungsNamen.VerbindungsTimeoutMs);
+                using var rohr = new NamedPipeClientStream(".", Leitung.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+                await rohr.ConnectAsync(Leitung.VerbindungsTimeoutMs);
 
                 using var leser = new StreamReader(rohr);
                 lock (schreibSperre) schreiber = new StreamWriter(rohr) { AutoFlush = true };
-                Senden(new Meldung(MeldungsArt.Hallo));
+                Senden(new Meldung(MeldungsArt.Status));
 
                 var befehle = Task.Run(() => BefehleEmpfangen(leser));
                 await befehle;
@@ -141,48 +141,48 @@ internal sealed class BegleiterKontext : ApplicationContext {
                 }
                 hinweis.Show();
                 break;
-            case BefehlsArt.LernenEin:
+            case BefehlsArt.LernStand:
                 lernStand = befehl.Lernen;
                 weltEintrag.Visible = lernStand?.Vollversion ?? true;
                 Klang.An = lernStand?.Toene ?? true;
                 LerncenterAktualisieren();
                 break;
-            case BefehlsArt.LernenStarten:
+            case BefehlsArt.LernenOeffnen:
                 LernenOeffnen();
                 break;
-            case BefehlsArt.Aufgaben:
+            case BefehlsArt.AufgabenStand:
                 aufgaben = befehl.Aufgaben ?? new List<AufgabeInfo>();
                 foreach (var f in verdienen) f.AufgabenAktualisieren(aufgaben);
                 LerncenterAktualisieren();
                 break;
-            case BefehlsArt.Feiern:
+            case BefehlsArt.Effekt:
                 Effekte.Feier(befehl.Titel, befehl.Text);
                 Klang.Feier();
                 break;
-            case BefehlsArt.Erinnern:
+            case BefehlsArt.Erinnerung:
                 Effekte.Brief(befehl.Titel ?? "Erinnerung", befehl.Text, () => LerncenterOeffnen(), "ERINNERUNG");
                 Klang.Post();
                 break;
-            case BefehlsArt.Erinnerungen:
+            case BefehlsArt.ErinnerungenStand:
                 erinnerungen = befehl.Erinnerungen ?? new List<ErinnerungInfo>();
                 if (lerncenter is { IsDisposed: false })
                     lerncenter.ErinnerungenAktualisieren(erinnerungen);
                 break;
-            case BefehlsArt.Inhalte:
+            case BefehlsArt.LernPakete:
                 if (befehl.Text != null) ServerInhalte.Empfangen(befehl.Text);
                 break;
-            case BefehlsArt.NeueAufgaben:
+            case BefehlsArt.NeueAufgabe:
                 Effekte.Brief(befehl.Titel ?? "Neue Aufgabe", befehl.Text, AufgabenOeffnen, "NEUE AUFGABE FÜR DICH");
                 Klang.Post();
                 break;
-            case BefehlsArt.AuswahlZeigen:
+            case BefehlsArt.VerdienenZeigen:
                 if (befehl.Lernen is not null) lernStand = befehl.Lernen;
                 VerdienenZeigen();
                 break;
-            case BefehlsArt.AuswahlSchliessen:
+            case BefehlsArt.VerdienenSchliessen:
                 VerdienenSchliessen();
                 break;
-            case BefehlsArt.WeltDaten:
+            case BefehlsArt.TeamStand:
                 if (weltFenster is { IsDisposed: false }) {
                     if (befehl.Titel == "fehler") weltFenster.TeamAktualisieren(null, befehl.Text);
                     else weltFenster.TeamAktualisieren(befehl.Text, null);
@@ -201,17 +201,17 @@ internal sealed class BegleiterKontext : ApplicationContext {
                 if (lerncenter is { IsDisposed: false })
                     lerncenter.WeltAktualisieren(befehl.Welt, befehl.Text);
                 break;
-            case BefehlsArt.AuswahlMelden:
+            case BefehlsArt.AuswahlZeigen:
                 if (befehl.Lernen is not null) lernStand = befehl.Lernen;
                 AuswahlZeigen();
                 break;
-            case BefehlsArt.LerncenterMelden:
+            case BefehlsArt.StartfensterZeigen:
                 LerncenterOeffnen();
                 break;
             case BefehlsArt.Sperren:
                 WindowsInfo.Sperren();
                 break;
-            case BefehlsArt.RahmenAn:
+            case BefehlsArt.Rahmen:
                 if (int.TryParse(befehl.Text, out int sek)) RahmenZeigen(befehl.Titel ?? "", sek);
                 else RahmenAusblenden();
                 break;
@@ -254,7 +254,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
             return;
         }
         anfrageFenster = new AnfrageFenster(
-            (minuten, nachricht) => Senden(new Meldung(MeldungsArt.Anfrage, minuten: minuten, text: nachricht)));
+            (minuten, nachricht) => Senden(new Meldung(MeldungsArt.Anfrage, Minuten: minuten, Nachricht: nachricht)));
         anfrageFenster.Show();
         anfrageFenster.Activate();
     }
@@ -265,7 +265,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
         foreach (var feld in Screen.AllScreens) {
             var fenster = new AuswahlFenster(feld, feld.Equals(sichtbarAuf), Vorname, lernStand, restSekunden, aufgaben, letzteWelt,
                 (lernen) => {
-                    Senden(new Meldung(MeldungsArt.AuswahlAntwort, text: lernen ? "lernen" : "spielen"));
+                    Senden(new Meldung(MeldungsArt.Auswahl, Nachricht: lernen ? "lernen" : "spielen"));
                     AuswahlSchliessen();
                     if (lernen) LernenOeffnen();
                 });
@@ -273,7 +273,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
             auswahl.Add(fenster);
         }
         auswahl.FirstOrDefault(f => f.ShowInTaskbar)?.Activate();
-        if (lernStand.Vollversion) Senden(new Meldung(MeldungsArt.LernenNachricht));
+        if (lernStand.Vollversion) Senden(new Meldung(MeldungsArt.WeltLaden));
     }
 
     private void VerdienenZeigen() {
@@ -287,7 +287,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
             verdienen.Add(fenster);
         }
         verdienen.FirstOrDefault(f => f.ShowInTaskbar)?.Activate();
-        if (lernStand.Vollversion) Senden(new Meldung(MeldungsArt.LernenNachricht));
+        if (lernStand.Vollversion) Senden(new Meldung(MeldungsArt.WeltLaden));
     }
 
     private void VerdienenSchliessen() {
@@ -360,7 +360,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
         }
 
         lernFenster = new LernFenster(lernStand, teile[0], minuten, Vorname,
-            ergebnis => Senden(new Meldung(MeldungsArt.LernenFertig, ergebnis: ergebnis)));
+            ergebnis => Senden(new Meldung(MeldungsArt.LernModul, Lernen: ergebnis)));
         lernFenster.Show();
         lernFenster.Activate();
     }

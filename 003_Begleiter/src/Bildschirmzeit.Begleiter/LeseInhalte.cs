@@ -107,7 +107,7 @@ internal static class LeseInhalte
     };
 
     /// <summary>Ja-Nein-Fragen.</summary>
-    public static readonly (string Text, bool Ja)[] JaNein = new[]
+    public static readonly (string Satz, bool Wahr)[] JaNein = new[]
     {
         ("Ein Fisch kann schwimmen.", true),
         ("Ein Auto hat vier Räder.", true),

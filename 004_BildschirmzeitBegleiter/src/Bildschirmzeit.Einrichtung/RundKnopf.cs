@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace Bildschirmzeit.Einrichtung;
+namespace Bildschirmzeit.Begleiter;
 
 /// <summary>
 /// Ein Knopf mit runden Ecken: er füllt seine Fläche in der Farbe seines

@@ -99,8 +99,8 @@ internal sealed class WeltFenster : Form
             bereit = true;
             Zeichnen();
             // eigenen Stand und Team gleich mitanfragen
-            senden(new Meldung(MeldungsArt.WeltAnfragen));
-            senden(new Meldung(MeldungsArt.TeamAnfragen));
+            senden(new Meldung(MeldungsArt.WeltLaden));
+            senden(new Meldung(MeldungsArt.TeamLaden));
         }
         catch (WebView2RuntimeNotFoundException)
         {
@@ -181,18 +181,18 @@ internal sealed class WeltFenster : Form
             case "thema":
                 ansicht = Ansicht.Welt;
                 if (stand != null) stand.Thema = id;
-                senden(new Meldung(MeldungsArt.ThemaWaehlen, Thema: id));
+                senden(new Meldung(MeldungsArt.WeltAendern, Thema: id));
                 break;
             case "trophaeen": ansicht = Ansicht.Trophaeen; break;
             case "wuensche":
                 ansicht = Ansicht.Wuensche; fehler = null;
-                senden(new Meldung(MeldungsArt.WeltAnfragen));   // immer frischen Stand holen
+                senden(new Meldung(MeldungsArt.WeltLaden));   // immer frischen Stand holen
                 break;
             case "wunsch":
                 wunschAngefragt = id;
-                senden(new Meldung(MeldungsArt.WunschEinloesen, Wunsch: id));
+                senden(new Meldung(MeldungsArt.WunschEinloesen, Nachricht: id));
                 return;
-            case "team": ansicht = Ansicht.Team; senden(new Meldung(MeldungsArt.TeamAnfragen)); break;
+            case "team": ansicht = Ansicht.Team; senden(new Meldung(MeldungsArt.TeamLaden)); break;
             case "freund": freund = int.Parse(id); ansicht = Ansicht.Freund; break;
             case "zurueck":
                 ansicht = ansicht == Ansicht.Freund ? Ansicht.Team : Ansicht.Welt;
@@ -200,7 +200,7 @@ internal sealed class WeltFenster : Form
                 break;
             case "bauen":
                 kaufAngefragt = id;
-                senden(new Meldung(MeldungsArt.ThemaWaehlen, Thema: stand?.Thema, Bauteil: id,
+                senden(new Meldung(MeldungsArt.WeltAendern, Thema: stand?.Thema, Bauteil: id,
                     Preis: n.GetProperty("preis").GetInt32()));
                 return;
         }

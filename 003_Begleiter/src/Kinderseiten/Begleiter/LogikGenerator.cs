@@ -100,8 +100,8 @@ internal class LogikGenerator : ILernQuelle
         return new LeseAufgabe("wahl", null, null, string.Join(" ", folge) + " ❓",
             "Was kommt als Nächstes?", optionen, index,
             "Muster erkennen", "Schau dir die Reihe genau an. Was kommt als Nächstes?",
-            vorlesen: true,
-            feedback: $"Das Muster wiederholt sich: {wenn}");
+            OptionenSindBilder: true,
+            Erklaerung: $"Das Muster wiederholt sich: {wenn}");
     }
 
     private LeseAufgabe PasstNicht()
@@ -115,8 +115,8 @@ internal class LogikGenerator : ILernQuelle
         return new LeseAufgabe("wahl", null, null, null,
             "Was passt nicht dazu?", optionen, Array.IndexOf(optionen, anders),
             "Ordnen", "Was passt nicht dazu?",
-            vorlesen: true,
-            feedback: $"Die anderen gehören alle zu: {Gruppenname[a]}. {anders} nicht.");
+            OptionenSindBilder: true,
+            Erklaerung: $"Die anderen gehören alle zu: {Gruppenname[a]}. {anders} nicht.");
     }
 
     /// <summary>
@@ -142,8 +142,8 @@ internal class LogikGenerator : ILernQuelle
         return new LeseAufgabe("wahl", null, null, string.Join(", ", folge) + ", ❓",
             "Welche Zahl kommt als Nächstes?", optionen, index,
             "Zahlenfolgen", string.Join(", ", folge) + " … Welche Zahl kommt als Nächstes?",
-            vorlesen: false,
-            feedback: $"Die Regel ist: {text}.");
+            OptionenSindBilder: false,
+            Erklaerung: $"Die Regel ist: {text}.");
     }
 
     private static readonly string[] Namen =
@@ -180,7 +180,7 @@ internal class LogikGenerator : ILernQuelle
 
         return new LeseAufgabe("wahl", "🤔", null, rätsel,
             "Was ist die Lösung?", optionen, index,
-            "Rätsel", rätsel, vorlesen: false);
+            "Rätsel", rätsel, OptionenSindBilder: false);
     }
 
     private LeseAufgabe Vergleich()
@@ -207,8 +207,8 @@ internal class LogikGenerator : ILernQuelle
         return new LeseAufgabe("wahl", "🧠", null, reihenfolge, frage, optionen, loesung,
             "Logisch denken",
             sprechtext,
-            vorlesen: false,
-            feedback: (eigenschaft switch { "größer" => "Vom Größten zum Kleinsten", "schneller" => "Vom Schnellsten zum Langsamsten", _ => "Vom Ältesten zum Jüngsten" }) + ": " + string.Join(" – ", drei) + ".");
+            OptionenSindBilder: false,
+            Erklaerung: (eigenschaft switch { "größer" => "Vom Größten zum Kleinsten", "schneller" => "Vom Schnellsten zum Langsamsten", _ => "Vom Ältesten zum Jüngsten" }) + ": " + string.Join(" – ", drei) + ".");
     }
 
     private LeseAufgabe Wochentag()
@@ -222,7 +222,7 @@ internal class LogikGenerator : ILernQuelle
         return new LeseAufgabe("wahl", "📅", null, "Heute ist " + Tage[heute] + ".",
             "Welcher Tag ist " + wort + "?", optionen, index, "Wochentage",
             $"Heute ist {Tage[heute]}. Welcher Tag ist {wort}?",
-            vorlesen: false,
-            feedback: $"Wenn heute {Tage[heute]} ist, ist {wort} {Tage[ziel]}.");
+            OptionenSindBilder: false,
+            Erklaerung: $"Wenn heute {Tage[heute]} ist, ist {wort} {Tage[ziel]}.");
     }
 }

@@ -84,7 +84,7 @@ internal sealed class LerncenterFenster : Form
             c.NavigationCompleted += (_, _) => { geladen = true; RestzeitSenden(); };
             bereit = true;
             Zeichnen();
-            senden(new Meldung(MeldungsArt.LernFragen));
+            senden(new Meldung(MeldungsArt.WeltLaden));
         }
         catch (WebView2RuntimeNotFoundException)
         {
@@ -171,41 +171,41 @@ internal sealed class LerncenterFenster : Form
                 lernenStarten(id);
                 break;
             case "erledigt" when aufgaben.Any(a => a.Id.ToString() == id):
-                senden(new Meldung(MeldungsArt.AufgabeErledigt, Titel: id));
+                senden(new Meldung(MeldungsArt.AufgabeErledigt, Nachricht: id));
                 break;
             case "foto" when aufgaben.Any(a => a.Id.ToString() == id):
                 var bild = feld("bild");  // Foto als JPEG/Base64 (im Browser auf 900 Pixel verkleinert)
                 if (bild.Length > 100 && bild.Length < 3_000_000)
-                    senden(new Meldung(MeldungsArt.AufgabeErledigt, Titel: id, Inhalt: bild));
+                    senden(new Meldung(MeldungsArt.AufgabeErledigt, Nachricht: id, Foto: bild));
                 break;
             case "challenge":
                 var challenges = ChallengeKatalog.Heute(name, DateOnly.FromDateTime(DateTime.Now));
                 if (int.TryParse(id, out var challengeNr) && challengeNr >= 0 && challengeNr < challenges.Length)
-                    senden(new Meldung(MeldungsArt.ChallengeFertig, Titel: challenges[challengeNr].Titel));
+                    senden(new Meldung(MeldungsArt.ChallengeMelden, Nachricht: challenges[challengeNr].Titel));
                 break;
             case "wunsch" when welt?.Wuensche.Any(x => x.Id.ToString() == id) == true:
                 wunschAngefragt = true;
-                senden(new Meldung(MeldungsArt.WunschEinloesen, Titel: id));
+                senden(new Meldung(MeldungsArt.WunschEinloesen, Nachricht: id));
                 break;
             case "anfrage" when int.TryParse(id, out var minuten) && minuten is 15 or 30 or 60:
                 // Eine Bitte um mehr Zeit an die Eltern, der Grund höchstens 200 Zeichen lang.
                 var grund = feld("text").Trim();
-                senden(new Meldung(MeldungsArt.ZeitAnfrage, 0, 0, minuten,
+                senden(new Meldung(MeldungsArt.Anfrage, 0, 0, minuten,
                     grund.Length > 200 ? grund[..200] : grund));
                 break;
             case "geschichte" when welt?.Geschichten.Any(g => g.Reihe == id && !g.Frei) == true:
                 // "alle" → alle übrigen Kapitel auf einmal
-                senden(new Meldung(MeldungsArt.GeschichteKaufen, 0, 0, 0, id, null, null,
+                senden(new Meldung(MeldungsArt.GeschichteFreischalten, 0, 0, 0, id, null, null,
                     feld("alle") == "1" ? "alle" : null));
                 break;
             case "welt":
                 weltOeffnen();
                 break;
             case "wuenscheLaden":
-                senden(new Meldung(MeldungsArt.LernFragen));
+                senden(new Meldung(MeldungsArt.WeltLaden));
                 break;
             case "heldSpeichern":
-                senden(new Meldung(MeldungsArt.Profilwahl, 0, 0, 0, id, null, null, feld("farbe")));
+                senden(new Meldung(MeldungsArt.HeldWaehlen, 0, 0, 0, id, null, null, feld("farbe")));
                 break;
             case "schliessen":
                 Close();
