@@ -15,8 +15,13 @@ namespace Bildschirmzeit.Dienst;
 /// </summary>
 internal class Aktualisierung : SicherDienst
 {
-    private const string VersionenAdresse = "https://updates.example/versionen.json";
+    /// <summary>Die Update-Seite; appsettings.json kann unter „Aktualisierung:Seite“ eine andere nennen.</summary>
+    internal static string Seite { get; set; } = "https://updates.example/";
+    private static string VersionenAdresse => Seite + "versionen.json";
     private static readonly TimeSpan Pruefabstand = TimeSpan.FromHours(1);
+
+    /// <summary>Wartezeit beim Start und zwischen zwei Runden (Tests kürzen sie).</summary>
+    internal TimeSpan Anlauf = TimeSpan.FromSeconds(30), Takt = TimeSpan.FromMinutes(1);
 
     /// <summary>So lange Ruhe, gilt ein Moment als ruhig.</summary>
     private const int RuhigNachSekunden = 900;
@@ -63,7 +68,7 @@ internal class Aktualisierung : SicherDienst
 
     protected override async Task Laufen(CancellationToken stop)
     {
-        await Task.Delay(TimeSpan.FromSeconds(30), stop); // Internet braucht einen Moment
+        await Task.Delay(Anlauf, stop); // Internet braucht einen Moment
         string? setup = null;
         var naechstePruefung = DateTime.MinValue;
         string? geprueftImKanal = null;
@@ -106,7 +111,7 @@ internal class Aktualisierung : SicherDienst
                         "Bitte später noch einmal versuchen – ist das Internet an?", false);
                 sofort = false;
             }
-            await wecker.WaitAsync(TimeSpan.FromMinutes(1), stop);
+            await wecker.WaitAsync(Takt, stop);
         }
     }
 
@@ -164,7 +169,7 @@ internal class Aktualisierung : SicherDienst
         var adresse = tendaroo.GetProperty("url").GetString()!;
         var pruefsumme = tendaroo.GetProperty("sha256").GetString()!.ToLowerInvariant();
         // Nur Downloads von der eigenen Seite
-        if (!adresse.StartsWith("https://updates.example/", StringComparison.OrdinalIgnoreCase) ||
+        if (!adresse.StartsWith(Seite, StringComparison.OrdinalIgnoreCase) ||
             pruefsumme.Length != 64) return null;
 
         var ordner = Directory.CreateDirectory(Datenordner.Datei("update")).FullName;
