@@ -188,6 +188,11 @@ public sealed class ZeitwaechterTests : IAsyncLifetime
         Assert.False(Zeitwaechter.InSperrzeit(regeln, montag.AddHours(6)));
         Assert.False(Zeitwaechter.InSperrzeit(regeln, montag.AddDays(1).AddHours(21)));
         Assert.False(Zeitwaechter.InSperrzeit(regeln, montag.AddHours(19.99)));
+
+        // Die Pause einer Erinnerung sperrt ab ihrer Uhrzeit für ihre Minuten.
+        var pause = R("""{"erinnerungen": [{"titel": "Zähne putzen", "uhrzeit": "18:00", "pause_minuten": 10}]}""");
+        Assert.True(Zeitwaechter.InSperrzeit(pause, montag.AddHours(18.1)));
+        Assert.False(Zeitwaechter.InSperrzeit(pause, montag.AddHours(18.2)));
     }
 
     [Fact]

@@ -230,9 +230,14 @@ internal sealed class Zeitwaechter : SicherDienst
         }
     }
 
-    /// <summary>Ob jetzt eine Sperrzeit gilt; eine über Mitternacht gehört zu dem Tag, an dem sie beginnt.</summary>
+    /// <summary>
+    /// Ob jetzt eine Sperrzeit gilt; eine über Mitternacht gehört zu dem Tag, an dem sie beginnt.
+    /// Auch die Pause einer Erinnerung („Der PC macht dann … Minuten Pause“) sperrt.
+    /// </summary>
     internal static bool InSperrzeit(Regeln regeln, DateTime jetzt)
     {
+        if (regeln.Erinnerungen.Any(e => e.PauseMinuten > 0 && jetzt >= e.Beginn(jetzt) && jetzt < e.Beginn(jetzt).AddMinutes(e.PauseMinuten)))
+            return true;
         int tag = jetzt.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)jetzt.DayOfWeek;
         int gestern = tag == 1 ? 7 : tag - 1;
         var uhr = jetzt.TimeOfDay;

@@ -97,9 +97,10 @@ internal sealed class BegleiterKontext : ApplicationContext {
 
                 using var leser = new StreamReader(rohr);
                 lock (schreibSperre) schreiber = new StreamWriter(rohr) { AutoFlush = true };
-                Senden(new Meldung(MeldungsArt.Status));
+                Senden(Status());
 
                 var befehle = Task.Run(() => BefehleEmpfangen(leser));
+                while (await Task.WhenAny(befehle, Task.Delay(StatusTaktMs)) != befehle) Senden(Status());
                 await befehle;
                 lock (schreibSperre) {
                     schreiber?.Dispose();
@@ -112,6 +113,10 @@ internal sealed class BegleiterKontext : ApplicationContext {
             await Task.Delay(3000);
         }
     }
+
+    // Alle paar Sekunden: welches Programm vorne ist und wie lange niemand etwas getan hat.
+    internal static int StatusTaktMs = 5000;
+    private static Meldung Status() => new(MeldungsArt.Status, WindowsInfo.VordergrundPid(), WindowsInfo.LeerlaufSekunden());
 
     private void Senden(Meldung meldung) {
         lock (schreibSperre) {
@@ -192,7 +197,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
                 if (befehl.Welt is not null) {
                     if (befehl.Welt.Profil is null) befehl.Welt.Profil = letzteWelt?.Profil;
                     letzteWelt = befehl.Welt;
-                    try { SichereDatei.Schreiben(WeltDatei, Leitung.AlsZeile(letzteWelt)); } catch (IOException) { }
+                    try { Directory.CreateDirectory(Path.GetDirectoryName(WeltDatei)!); SichereDatei.Schreiben(WeltDatei, Leitung.AlsZeile(letzteWelt)); } catch (IOException) { }
                     foreach (var f in auswahl) f.WeltAktualisieren(letzteWelt);
                     foreach (var f2 in verdienen) f2.WeltAktualisieren(letzteWelt);
                 }
@@ -247,7 +252,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
     private void AnfrageOeffnen() {
         if (lerncenter is not { OhneWebView: true }) {
             LerncenterOeffnen("anfrage");
-            return;
+            if (lerncenter is not { OhneWebView: true }) return;  // lädt die Seite nicht, gleich das Anfrage-Fenster
         }
         if (anfrageFenster is { IsDisposed: false }) {
             anfrageFenster.Activate();

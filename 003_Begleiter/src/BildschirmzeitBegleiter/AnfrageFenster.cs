@@ -75,6 +75,7 @@ internal sealed class AnfrageFenster : Form
             ForeColor = Color.White
         };
         absenden.FlatAppearance.BorderSize = 0;
+        zurueck.Click += (_, _) => Close();  // ohne ShowDialog schließt DialogResult allein das Fenster nicht
         absenden.Click += (_, _) =>
         {
             var minuten = (int)knoepfe.First(knopf => knopf.Checked).Tag!;

@@ -9,16 +9,20 @@ namespace Bildschirmzeit.Begleiter;
 /// </summary>
 internal sealed class RundKnopf : Button
 {
+    public Color Flaeche { get => BackColor; set => BackColor = value; }
+    public Color Schriftfarbe { get => ForeColor; set => ForeColor = value; }
+    public int Radius { get; set; } = 14;
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var grafik = e.Graphics;
         grafik.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        grafik.Clear(Parent?.BackColor ?? Color.White);
+        grafik.Clear(Parent is RundFlaeche karte ? karte.Flaeche : Parent?.BackColor ?? Color.White);
 
         var rahmen = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
         using var pfad = new System.Drawing.Drawing2D.GraphicsPath();
-        // Fester Durchmesser der Eckbögen.
-        var bogen = 28f;
+        // Durchmesser der Eckbögen.
+        var bogen = 2f * Radius;
         pfad.AddArc(rahmen.Left, rahmen.Top, bogen, bogen, 180, 90);
         pfad.AddArc(rahmen.Right - bogen, rahmen.Top, bogen, bogen, 270, 90);
         pfad.AddArc(rahmen.Right - bogen, rahmen.Bottom - bogen, bogen, bogen, 0, 90);

@@ -207,12 +207,12 @@ internal class LeseGenerator : ILernQuelle
 	private LeseAufgabe Laut()
 	{
 		string[] schwer = [.. LeseInhalte.VorleseSaetzeSchwer, .. ServerInhalte.VorleseSaetzeSchwer];
-		string[] groesseren = stufe <= 2 ? [.. LeseInhalte.VorleseSaetze[..8], .. ServerInhalte.VorleseSaetze] :
-			stufe <= 3 ? [.. LeseInhalte.VorleseSaetze[4..12], .. ServerInhalte.VorleseSaetze] :
-			stufe <= 4 ? [.. LeseInhalte.VorleseSaetze[8..], .. ServerInhalte.VorleseSaetze] :
-			stufe <= 5 ? [.. LeseInhalte.VorleseSaetze[12..], .. ServerInhalte.VorleseSaetze, .. schwer] :
+		string[] groesseren = stufe <= 2 ? [.. LeseInhalte.VorleseSaetze.Take(8), .. ServerInhalte.VorleseSaetze] :
+			stufe <= 3 ? [.. LeseInhalte.VorleseSaetze.Skip(4).Take(8), .. ServerInhalte.VorleseSaetze] :
+			stufe <= 4 ? [.. LeseInhalte.VorleseSaetze.Skip(8), .. ServerInhalte.VorleseSaetze] :
+			stufe <= 5 ? [.. LeseInhalte.VorleseSaetze.Skip(12), .. ServerInhalte.VorleseSaetze, .. schwer] :
 			schwer;
-		var satz = Zufaellig(groesseren.Where(s => !ServerInhalte.Ausgeblendet.Contains(s)).ToList() is { Count: > 0 } frei
+		var satz = Zufaellig(groesseren.Where(s => !ServerInhalte.Ausgeblendet.Contains(s)).ToArray() is { Length: > 0 } frei
 			? frei : groesseren);
 		return new LeseAufgabe("laut", null, null, satz, "Lies den Satz laut vor!",
 			[], 0, "Laut lesen", satz, false);
