@@ -160,7 +160,7 @@ internal sealed class Funktionen(JsonObject d, JsonObject a, bool vollversion)
                     ?? throw new Abgelehnt("Diese Aufgabe gibt es nicht mehr.");
                 Buchen(aufgabe);
                 aufgabe["erledigt_id"] = Guid.NewGuid().ToString();
-                aufgabe["status"] = "wartet";
+                aufgabe["status"] = "offen";
                 if (T("p_foto") is { } foto)
                     Arr(Gemeldet, "fotos").Add(Mit(new JsonObject { ["aufgabe_id"] = T("p_aufgabe_id"), ["bytes"] = foto.Length * 3 / 4 }));
                 return WeltStand();
@@ -168,7 +168,7 @@ internal sealed class Funktionen(JsonObject d, JsonObject a, bool vollversion)
                 var lernen = Obj(Regeln, "lernen");
                 Arr(Regeln, "aufgaben").Add(new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["titel"] = T("p_titel"), ["challenge"] = true,
                     ["bonus_minuten"] = Zahl(lernen["challenge_minuten"]), ["sterne"] = Zahl(lernen["challenge_sterne"]), ["wiederholung"] = "einmalig",
-                    ["erledigt_id"] = Guid.NewGuid().ToString(), ["status"] = "wartet" });
+                    ["erledigt_id"] = Guid.NewGuid().ToString(), ["status"] = "offen" });
                 return WeltStand();
             case "wunsch_einloesen":
                 var wunsch = Arr(d, "wuensche").OfType<JsonObject>().FirstOrDefault(x => string.Equals(T(x["id"]), T("p_wunsch_id"), StringComparison.OrdinalIgnoreCase))
@@ -198,6 +198,10 @@ internal sealed class Funktionen(JsonObject d, JsonObject a, bool vollversion)
             foreach (var zaehler in new[] { "module_heute", "bonus_module_heute", "zusatz_minuten" })
                 Regeln[zaehler] = 0;
             d["morgen_bonus_minuten"] = 0;
+            // Die Challenges gelten je Tag: die gemeldeten von gestern fallen weg.
+            var aufgaben = Arr(Regeln, "aufgaben");
+            foreach (var alt in aufgaben.OfType<JsonObject>().Where(x => x["challenge"]?.GetValue<bool>() == true).ToList())
+                aufgaben.Remove(alt);
         }
         d["tag"] = datum;
     }

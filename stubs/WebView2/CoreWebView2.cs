@@ -4,14 +4,11 @@
 // Nur die Glieder, die das Projekt aufruft, dazu Zuletzt/Seite/Gesendet/Empfangen zum Nachsehen in Tests und Versuchen.
 using System.Diagnostics;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 
 namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2
 {
-    internal static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private static int nummer;
     private static Thread? leser;
     private readonly Control steuerelement;
@@ -59,8 +56,6 @@ public class CoreWebView2
         Gesendet.Add(webMessageAsJson);
         Console.WriteLine("[WebView2] an die Seite: " + webMessageAsJson);
     }
-
-    public void PostWebMessageAsString(string webMessageAsString) => PostWebMessageAsJson(JsonSerializer.Serialize(webMessageAsString, Json));
 
     /// <summary>Löst WebMessageReceived aus, als hätte die Seite <paramref name="json"/> geschickt.</summary>
     public void Empfangen(string json)
@@ -125,7 +120,6 @@ public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
     private readonly string nachricht;
     internal CoreWebView2WebMessageReceivedEventArgs(string nachricht) => this.nachricht = nachricht;
-    public string WebMessageAsJson => JsonSerializer.Serialize(nachricht, CoreWebView2.Json);
     public string TryGetWebMessageAsString() => nachricht;
 }
 

@@ -2,7 +2,7 @@
 namespace System;
 
 /// <summary>Ein Tag ohne Uhrzeit.</summary>
-public readonly struct DateOnly : IEquatable<DateOnly>
+public readonly struct DateOnly
 {
     private readonly DateTime tag;
     private DateOnly(DateTime tag) => this.tag = tag.Date;
@@ -11,11 +11,6 @@ public readonly struct DateOnly : IEquatable<DateOnly>
 
     /// <summary>Tage seit dem 1.1.0001.</summary>
     public int DayNumber => (int)(tag.Ticks / TimeSpan.TicksPerDay);
-
-    public bool Equals(DateOnly anderer) => tag == anderer.tag;
-    public override bool Equals(object? anderer) => anderer is DateOnly d && Equals(d);
-    public override int GetHashCode() => tag.GetHashCode();
-    public override string ToString() => tag.ToString("yyyy-MM-dd");
 }
 
 /// <summary>Eine Uhrzeit ohne Tag.</summary>

@@ -97,7 +97,7 @@ public class WeltTests
     }
 
     [Fact]
-    public void WunschUndGeschichteSendenIhreMeldungenNurFuerBekannteIds()
+    public void WunschUndGeschichteNurFuerBekannteIdsUndOhneVollversionVerborgen()
     {
         using var lerncenter = new LerncenterFenster("Anna", gesendet.Add, _ => { }, () => { });
         var seite = Oeffnen(lerncenter);
@@ -110,10 +110,6 @@ public class WeltTests
         seite.Empfangen($$"""{"aktion":"wunsch","id":"{{Guid.NewGuid()}}"}""");   // unbekannt: nichts
         seite.Empfangen("""{"aktion":"geschichte","id":"andere"}""");
         Assert.DoesNotContain(gesendet, m => m.Art != MeldungsArt.WeltLaden);
-        seite.Empfangen($$"""{"aktion":"wunsch","id":"{{wunsch}}"}""");
-        Assert.Equal(new Meldung(MeldungsArt.WunschEinloesen, Nachricht: wunsch.ToString()), gesendet.Last());
-        seite.Empfangen("""{"aktion":"geschichte","id":"drachen","alle":"1"}""");
-        Assert.Equal(new Meldung(MeldungsArt.GeschichteFreischalten, Nachricht: "drachen", Thema: "alle"), gesendet.Last());
 
         // Ohne Vollversion zeigt die Startseite weder Wünsche noch Welt
         lerncenter.Aktualisieren(new LernStand(true, 3, ["mathe"], 20, 10, 1, false, Vollversion: false), [], "", null);

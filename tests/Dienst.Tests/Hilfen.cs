@@ -37,8 +37,8 @@ internal sealed class Aufbau : IAsyncDisposable
           "regeln": { "tageslimit_minuten": 60,
             "lernen": { "aktiv": true, "klassenstufe": 3, "faecher": ["mathe"], "minuten": 20, "bonus_minuten": 10, "bonus_module": 2 },
             "aufgaben": [
-              { "id": "a1000000-0000-4000-8000-000000000001", "titel": "Zimmer aufräumen", "bonus_minuten": 10, "sterne": 5, "erledigt_id": "c1000000-0000-4000-8000-000000000001", "status": "wartet" },
-              { "id": "a2000000-0000-4000-8000-000000000002", "titel": "Müll rausbringen", "erledigt_id": "c2000000-0000-4000-8000-000000000002", "status": "wartet" },
+              { "id": "a1000000-0000-4000-8000-000000000001", "titel": "Zimmer aufräumen", "bonus_minuten": 10, "sterne": 5, "erledigt_id": "c1000000-0000-4000-8000-000000000001", "status": "offen" },
+              { "id": "a2000000-0000-4000-8000-000000000002", "titel": "Müll rausbringen", "erledigt_id": "c2000000-0000-4000-8000-000000000002", "status": "offen" },
               { "id": "a3000000-0000-4000-8000-000000000003", "titel": "Blumen gießen" } ],
             "anfragen": [{ "id": "d1000000-0000-4000-8000-000000000001", "status": "offen", "erlaubte_minuten": 15 }] },
           "lern_pakete": [{ "fach": "mathe", "version": 2, "inhalt": { "aufgaben": ["1+1"] } }],

@@ -18,8 +18,9 @@ public sealed class SynchronisierungTests
         var datei = Datenordner.Datei("regeln.json");
         Assert.Contains("gesperrte_apps", File.ReadAllText(datei));
 
-        Schreiben(datei, "{ \"tageslimit_minuten\": 30, // geändert\n \"gesperrte_apps\": [\"mspaint\"], }", 1);
+        Schreiben(datei, "{ \"tageslimit_minuten\": 30, // geändert\n \"gesperrte_apps\": [\"mspaint\"], \"vollversion\": true, }", 1);
         await Aufbau.Bis(() => dienst.Zustand.Regeln.TageslimitMinuten == 30);
+        Assert.False(dienst.Zustand.Regeln.Vollversion); // die lokale Datei schaltet die Vollversion nicht frei
         Schreiben(datei, "{ \"tageslimit_minuten\": ", 2);
         await Aufbau.Bis(() => Aufbau.Protokoll().Contains("FEHLER Synchronisierung: regeln.json ist fehlerhaft"));
         Assert.Equal(30, dienst.Zustand.Regeln.TageslimitMinuten);
@@ -70,7 +71,7 @@ public sealed class SynchronisierungTests
         Assert.Contains("Müll rausbringen", (await dienst.Kind.Hinweis("Noch nicht ganz")).Text);
         Assert.Equal("Hund füttern", (await dienst.Kind.Warten(b => b.Art == BefehlsArt.NeueAufgabe)).Titel);
         await dienst.Kind.Warten(b => b.Art == BefehlsArt.Effekt && b.Titel == "Teamziel geschafft!");
-        Assert.Equal("wartet", dienst.Zustand.Regeln.Aufgaben.Single(a => a.Titel == "Blumen gießen").Status);
+        Assert.Equal("offen", dienst.Zustand.Regeln.Aufgaben.Single(a => a.Titel == "Blumen gießen").Status);
     }
 
     /// <summary>Schreibt die Datei mit einem sicher neuen Änderungszeitpunkt.</summary>

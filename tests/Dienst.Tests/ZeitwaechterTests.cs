@@ -238,8 +238,7 @@ public sealed class ZeitwaechterTests : IAsyncLifetime
         zustand.Regeln = new Regeln { Kaufschutz = true };
         await Warten(() => File.ReadAllText(Kaufschutz.Datei).Contains("0.0.0.0 paypal.com"));
         zustand.Regeln = new Regeln();
-        await Warten(() => !File.ReadAllText(Kaufschutz.Datei).Contains("paypal"));
-        Assert.Equal("127.0.0.1 localhost", File.ReadAllText(Kaufschutz.Datei).Trim());
+        await Warten(() => File.ReadAllText(Kaufschutz.Datei).Trim() == "127.0.0.1 localhost"); // nicht mitten im Schreiben lesen
     }
 
     private static async Task Warten(Func<bool> bedingung)

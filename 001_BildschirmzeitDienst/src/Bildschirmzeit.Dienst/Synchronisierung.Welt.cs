@@ -33,7 +33,7 @@ internal partial class Synchronisierung
                 begleiter.Senden(new Befehl(BefehlsArt.TeamStand, Text: antwort.GetRawText()));
             else
                 WeltSenden(antwort);
-            // Die erledigte Aufgabe „wartet“ jetzt: beim nächsten Takt voll abgleichen, damit der Begleiter es sieht.
+            // Die erledigte Aufgabe ist jetzt „offen“ (die Eltern schauen): beim nächsten Takt voll abgleichen, damit der Begleiter es sieht.
             if (meldung.Art == MeldungsArt.AufgabeErledigt)
                 warGekoppelt = false;
         } catch (Exception e) when (e is BackendFehler or HttpRequestException or TaskCanceledException or JsonException) {

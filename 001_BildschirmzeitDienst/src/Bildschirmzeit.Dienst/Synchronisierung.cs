@@ -144,6 +144,7 @@ internal partial class Synchronisierung : SicherDienst {
         lokalerStand = stand;
         try {
             zustand.Regeln = Regeln.AusJson(File.ReadAllText(LokaleRegeln));
+            zustand.Regeln.Vollversion = false; // die Vollversion meldet allein der Server
             log.LogInformation("Lokale Regeln geladen: {Pfad}", LokaleRegeln);
         } catch (Exception e) when (e is IOException or JsonException)
         { log.LogError("regeln.json ist fehlerhaft, die alten Regeln bleiben aktiv: {Fehler}", e.Message); }

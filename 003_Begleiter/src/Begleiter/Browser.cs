@@ -8,18 +8,12 @@ internal static class Browser
 {
     /// <summary>
     /// Startet die WebView2 mit eigenem Datenordner im Benutzerprofil (neben dem Programm darf nicht
-    /// geschrieben werden) und ohne Entwicklerwerkzeuge, Kontextmenü, Zoom und Statusleiste.
-    /// Fehlt die Laufzeit, wirft es WebView2RuntimeNotFoundException.
+    /// geschrieben werden). Fehlt die Laufzeit, wirft es WebView2RuntimeNotFoundException.
     /// </summary>
     public static async Task Einrichten(WebView2 browser)
     {
         var umgebung = await CoreWebView2Environment.CreateAsync(null, Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bildschirmzeit", "WebView2"));
         await browser.EnsureCoreWebView2Async(umgebung);
-        var einstellungen = browser.CoreWebView2.Settings;
-        einstellungen.AreDevToolsEnabled = false;
-        einstellungen.AreDefaultContextMenusEnabled = false;
-        einstellungen.IsZoomControlEnabled = false;
-        einstellungen.IsStatusBarEnabled = false;
     }
 }

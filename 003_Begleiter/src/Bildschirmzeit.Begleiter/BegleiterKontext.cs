@@ -56,7 +56,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
     public BegleiterKontext() {
         ServerInhalte.AusSpeicher();
         restzeitEintrag = new ToolStripMenuItem("Dalrolix") { Enabled = false };
-        weltEintrag = new ToolStripMenuItem("Meine Welt …", null!, (_, _) => WeltOeffnen());
+        weltEintrag = new ToolStripMenuItem("Meine Welt …", null!, (_, _) => WeltOeffnen()) { Visible = false };
         var menü = new ContextMenuStrip();
         menü.Items.Add(new ToolStripMenuItem("Lernbereich öffnen", null!, (_, _) => LerncenterOeffnen()) {
             Font = new Font(menü.Font, FontStyle.Bold),
@@ -148,7 +148,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
                 break;
             case BefehlsArt.LernStand:
                 lernStand = befehl.Lernen;
-                weltEintrag.Visible = lernStand?.Vollversion ?? true;
+                weltEintrag.Visible = lernStand?.Vollversion ?? false;
                 Klang.An = lernStand?.Toene ?? true;
                 LerncenterAktualisieren();
                 break;

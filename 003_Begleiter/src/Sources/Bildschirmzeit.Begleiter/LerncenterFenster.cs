@@ -289,7 +289,7 @@ internal sealed class LerncenterFenster : Form
     private string Inhalt()
     {
         var welt = this.welt ?? new WeltStand();
-        var darfLernen = lernen?.Vollversion != false;
+        var darfLernen = lernen?.Vollversion == true;
         var name = welt.Profil?.Name ?? this.name;
         var aktiv = lernen?.Aktiv == true;
         var aufgabenListe = aufgaben.Where(a => !a.Challenge).ToList();
