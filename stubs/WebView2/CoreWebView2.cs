@@ -15,8 +15,13 @@ public class CoreWebView2
 
     internal CoreWebView2(Control steuerelement) => this.steuerelement = steuerelement;
 
-    /// <summary>Die Seite, die zuletzt gezeigt wurde (an sie gehen die Zeilen der Standardeingabe).</summary>
-    public static CoreWebView2? Zuletzt { get; private set; }
+    private static readonly List<CoreWebView2> gezeigt = [];
+
+    /// <summary>Die offene Seite, die zuletzt gezeigt wurde (an sie gehen die Zeilen der Standardeingabe).</summary>
+    public static CoreWebView2? Zuletzt
+    {
+        get { lock (gezeigt) return gezeigt.LastOrDefault(s => !s.steuerelement.IsDisposed); }
+    }
 
     /// <summary>Das HTML der zuletzt gezeigten Seite.</summary>
     public string? Seite { get; private set; }
@@ -41,7 +46,11 @@ public class CoreWebView2
         NavigationStarting?.Invoke(this, start);
         if (start.Cancel) return;
         Seite = htmlContent;
-        Zuletzt = this;
+        lock (gezeigt)
+        {
+            gezeigt.Remove(this);
+            gezeigt.Add(this);
+        }
         var ordner = Path.Combine(Path.GetTempPath(), "webview2-ersatz-" + Process.GetCurrentProcess().Id);
         Directory.CreateDirectory(ordner);
         var datei = Path.Combine(ordner, $"seite-{Interlocked.Increment(ref nummer)}.html");
