@@ -183,16 +183,16 @@ public sealed class ZeitwaechterTests : IAsyncLifetime
     {
         var regeln = R("""{"sperrzeiten": [{"tage": [1], "von": "20:00", "bis": "07:00"}]}""");
         var montag = new DateTime(2026, 12, 7);
-        Assert.True(Zeitwaechter.InSperrzeit(regeln, montag.AddHours(21)));
-        Assert.True(Zeitwaechter.InSperrzeit(regeln, montag.AddDays(1).AddHours(6)));
-        Assert.False(Zeitwaechter.InSperrzeit(regeln, montag.AddHours(6)));
-        Assert.False(Zeitwaechter.InSperrzeit(regeln, montag.AddDays(1).AddHours(21)));
-        Assert.False(Zeitwaechter.InSperrzeit(regeln, montag.AddHours(19.99)));
+        Assert.True(regeln.InSperrzeit(montag.AddHours(21)));
+        Assert.True(regeln.InSperrzeit(montag.AddDays(1).AddHours(6)));
+        Assert.False(regeln.InSperrzeit(montag.AddHours(6)));
+        Assert.False(regeln.InSperrzeit(montag.AddDays(1).AddHours(21)));
+        Assert.False(regeln.InSperrzeit(montag.AddHours(19.99)));
 
         // Die Pause einer Erinnerung sperrt ab ihrer Uhrzeit für ihre Minuten.
         var pause = R("""{"erinnerungen": [{"titel": "Zähne putzen", "uhrzeit": "18:00", "pause_minuten": 10}]}""");
-        Assert.True(Zeitwaechter.InSperrzeit(pause, montag.AddHours(18.1)));
-        Assert.False(Zeitwaechter.InSperrzeit(pause, montag.AddHours(18.2)));
+        Assert.True(pause.InSperrzeit(montag.AddHours(18.1)));
+        Assert.False(pause.InSperrzeit(montag.AddHours(18.2)));
     }
 
     [Fact]

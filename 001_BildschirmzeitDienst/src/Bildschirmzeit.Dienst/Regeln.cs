@@ -46,7 +46,7 @@ internal sealed class Regeln
     /// <summary>Beginn der nächsten Sperrzeit heute ab <paramref name="jetzt"/>, sonst null.</summary>
     public DateTime? SchlussHeuteAb(DateTime jetzt)
     {
-        var tag = ((int)jetzt.DayOfWeek + 6) % 7 + 1;
+        var tag = Wochentag(jetzt);
         DateTime? schluss = null;
         foreach (var sperre in Sperrzeiten.Where(s => s.Tage.Contains(tag)))
         {
@@ -56,6 +56,32 @@ internal sealed class Regeln
         }
         return schluss;
     }
+
+    /// <summary>
+    /// Ob jetzt eine Sperrzeit gilt; eine über Mitternacht gehört zu dem Tag, an dem sie beginnt.
+    /// Auch die Pause einer Erinnerung („Der PC macht dann … Minuten Pause“) sperrt.
+    /// </summary>
+    public bool InSperrzeit(DateTime jetzt)
+    {
+        if (Erinnerungen.Any(e => e.PauseMinuten > 0 && jetzt >= e.Beginn(jetzt) && jetzt < e.Beginn(jetzt).AddMinutes(e.PauseMinuten)))
+            return true;
+        int tag = Wochentag(jetzt);
+        int gestern = tag == 1 ? 7 : tag - 1;
+        var uhr = jetzt.TimeOfDay;
+        foreach (var zeit in Sperrzeiten)
+        {
+            if (!TimeSpan.TryParse(zeit.Von, CultureInfo.InvariantCulture, out var von)
+                || !TimeSpan.TryParse(zeit.Bis, CultureInfo.InvariantCulture, out var bis))
+                continue;
+            if (von <= bis ? zeit.Tage.Contains(tag) && uhr >= von && uhr < bis
+                : (zeit.Tage.Contains(tag) && uhr >= von) || (zeit.Tage.Contains(gestern) && uhr < bis))
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>Der Wochentag wie in den Sperrzeiten: 1 = Montag … 7 = Sonntag.</summary>
+    private static int Wochentag(DateTime zeit) => ((int)zeit.DayOfWeek + 6) % 7 + 1;
 
     /// <summary>Liest Regeln (Kommentare und Kommas am Ende erlaubt); wirft JsonException bei kaputtem Inhalt.</summary>
     public static Regeln AusJson(string json) =>

@@ -367,8 +367,7 @@ internal partial class Synchronisierung : SicherDienst {
         JsonSerializer.Deserialize<WeltStand>(antwort.GetRawText(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })));
 
     /// <summary>Übrige Spielzeit heute (Eltern-Limit abzüglich dieser und der übrigen Geräte), sonst null.</summary>
-    private int? RestMinuten() => zustand.Regeln.TageslimitSekunden is { } limit
-        ? Math.Max(0, limit - zustand.Momentaufnahme().GesamtSekunden - zustand.AndereGeraeteSekunden) / 60 : null;
+    private int? RestMinuten() => zustand.RestSekunden() / 60;
 
     /// <summary>
     /// Lernmodul beendet: an den Server melden und die Bonuszeit gleich ins Tagesbudget übernehmen.

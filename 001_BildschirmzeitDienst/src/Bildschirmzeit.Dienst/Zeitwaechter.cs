@@ -1,7 +1,6 @@
 namespace Bildschirmzeit.Dienst;
 
 using System.Diagnostics;
-using System.Globalization;
 using Bildschirmzeit.Gemeinsam;
 using Microsoft.Extensions.Logging;
 
@@ -128,8 +127,7 @@ internal sealed class Zeitwaechter : SicherDienst
         }
 
         // Restzeit: Tageslimit (mit Bonus und erlaubten Anfragen) abzüglich dieses und der anderen Geräte.
-        int? rest = regeln.TageslimitSekunden is { } limit
-            ? Math.Max(0, limit - nutzung.GesamtSekunden - zustand.AndereGeraeteSekunden) : null;
+        var rest = zustand.RestSekunden();
         var lernen = LernStandBauen(regeln, jetzt);
         var text = lernen is { Aktiv: true, Pflicht: true, ModuleHeute: 0 } ? "Erst lernen, dann spielen!"
             : rest is null ? "Heute ohne Zeitlimit"
@@ -174,7 +172,7 @@ internal sealed class Zeitwaechter : SicherDienst
         }
 
         // In einer Sperrzeit sperren – erneut frühestens nach einer Minute und nur, wenn jemand den PC benutzt.
-        if (!InSperrzeit(regeln, jetzt))
+        if (!regeln.InSperrzeit(jetzt))
             letzteSperre = null;
         else if ((letzteSperre is null || jetzt - letzteSperre >= TimeSpan.FromMinutes(1))
             && begleiter.Verbunden && (begleiter.LetzterStatus?.LeerlaufSekunden ?? 0) < LeerlaufAb)
@@ -228,29 +226,6 @@ internal sealed class Zeitwaechter : SicherDienst
                 }
             }
         }
-    }
-
-    /// <summary>
-    /// Ob jetzt eine Sperrzeit gilt; eine über Mitternacht gehört zu dem Tag, an dem sie beginnt.
-    /// Auch die Pause einer Erinnerung („Der PC macht dann … Minuten Pause“) sperrt.
-    /// </summary>
-    internal static bool InSperrzeit(Regeln regeln, DateTime jetzt)
-    {
-        if (regeln.Erinnerungen.Any(e => e.PauseMinuten > 0 && jetzt >= e.Beginn(jetzt) && jetzt < e.Beginn(jetzt).AddMinutes(e.PauseMinuten)))
-            return true;
-        int tag = jetzt.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)jetzt.DayOfWeek;
-        int gestern = tag == 1 ? 7 : tag - 1;
-        var uhr = jetzt.TimeOfDay;
-        foreach (var zeit in regeln.Sperrzeiten)
-        {
-            if (!TimeSpan.TryParse(zeit.Von, CultureInfo.InvariantCulture, out var von)
-                || !TimeSpan.TryParse(zeit.Bis, CultureInfo.InvariantCulture, out var bis))
-                continue;
-            if (von <= bis ? zeit.Tage.Contains(tag) && uhr >= von && uhr < bis
-                : (zeit.Tage.Contains(tag) && uhr >= von) || (zeit.Tage.Contains(gestern) && uhr < bis))
-                return true;
-        }
-        return false;
     }
 
     /// <summary>Der Lernstand für den Begleiter aus den Lern-Einstellungen und den Zählern des Tages.</summary>

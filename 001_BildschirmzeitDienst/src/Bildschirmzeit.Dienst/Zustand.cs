@@ -34,6 +34,10 @@ internal sealed class Zustand
         }
     }
 
+    /// <summary>Übrige Sekunden heute: Tageslimit (mit Bonus und Zusatzminuten) abzüglich dieses und der übrigen Geräte; null ohne Limit.</summary>
+    public int? RestSekunden() => Regeln.TageslimitSekunden is { } limit
+        ? Math.Max(0, limit - Momentaufnahme().GesamtSekunden - AndereGeraeteSekunden) : null;
+
     /// <summary>Zählt Sekunden zur App (falls bekannt) und zur Gesamtzeit von heute.</summary>
     public void Zaehlen(string? app, int sekunden)
     {
