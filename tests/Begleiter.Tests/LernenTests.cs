@@ -22,8 +22,12 @@ public class LernenTests(Begleitung b) : IClassFixture<Begleitung>
     private static object? Feld(object o, string name) =>
         o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
 
-    private static void Setzen(object o, string name, object wert) =>
-        o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(o, wert);
+    // der Sekundentakt des Lernfensters: zählt nur, solange das Fenster den Fokus hat und jemand antwortet
+    private static void Sekunden(LernFenster f, int anzahl)
+    {
+        var sekunde = typeof(LernFenster).GetMethod("Sekunde", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        for (var i = 0; i < anzahl; i++) sekunde.Invoke(f, null);
+    }
 
     private static int Stufe(LernFenster f)
     {
@@ -144,18 +148,18 @@ public class LernenTests(Begleitung b) : IClassFixture<Begleitung>
     public void FertigeRunde_MeldetLernModul_ErstWennZeitAnzahlUndHaelfteRichtigErreicht()
     {
         var f = Starten(Stand(), "mathe:5");
-        b.Auf(() => Setzen(f, "aktiveSekunden", 300));    // die 5 Minuten sind um
         b.Leeren();
-        foreach (var richtig in new[] { false, false, false, true, true, true })
+        foreach (var richtig in new[] { true, false, false, false, true, true })
         {
             b.Warten(() => Bereit(f), "nächste Aufgabe");
+            b.Auf(() => Sekunden(f, 60));   // nach dem fliegenden Stern der ersten Antwort zählt es weiter
             Assert.Throws<TimeoutException>(() => b.Erwarten(MeldungsArt.LernModul, 0)); // unter 5 Aufgaben oder 50 %
             b.Auf(() => Tippen(f, richtig));
         }
         var e = b.Erwarten(MeldungsArt.LernModul).Lernen!;
         Assert.Equal(("mathe", 6, 3, 5), (e.Fach, e.Aufgaben, e.Richtig, e.Dauer));
         Assert.Equal(3, e.Fehler.Values.Sum());
-        Assert.InRange(e.SekundenAktiv, 300, 360);
+        Assert.InRange(e.SekundenAktiv, 360, 400);
         b.Aufraeumen();
     }
 
@@ -168,7 +172,7 @@ public class LernenTests(Begleitung b) : IClassFixture<Begleitung>
             var f = Starten(Stand(), "mathe:10");
             b.Auf(() => Tippen(f, true));
             b.Warten(() => Bereit(f), "nächste Aufgabe");
-            b.Auf(() => { Setzen(f, "aktiveSekunden", sekunden); f.Close(); });
+            b.Auf(() => { Sekunden(f, sekunden - (int)Feld(f, "aktiveSekunden")!); f.Close(); });   // der Takt lief schon mit
         }
         var e = b.Erwarten(MeldungsArt.LernModul).Lernen!;
         Assert.Equal(("mathe", 300, 1, 1, 10), (e.Fach, e.SekundenAktiv, e.Aufgaben, e.Richtig, e.Dauer));

@@ -82,6 +82,13 @@ internal static class Effekte
 
         protected override bool ShowWithoutActivation => true;
 
+        // Mono gibt einem gezeigten Fenster trotzdem den Fokus (WM_SETFOCUS): gleich an den Vorgänger zurück
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == 0x0007 && FromHandle(m.WParam) is { } vorher) { vorher.Focus(); return; }
+            base.WndProc(ref m);
+        }
+
         protected override void Dispose(bool entsorgen)
         {
             if (entsorgen) ende.Dispose();
