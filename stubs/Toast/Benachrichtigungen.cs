@@ -1,5 +1,10 @@
 // Ersatz für Microsoft.Toolkit.Uwp.Notifications (Windows-Toasts; dessen net48-Bau braucht die Windows-SDK-Verträge):
-// Show() gibt Texte und Knöpfe aus. Nur die Glieder, die das Projekt aufruft.
+// Show() gibt Texte und Knöpfe aus und zeigt sie einige Sekunden als kleines Fenster unten rechts; ein Klick auf
+// einen Knopf löst wie unter Windows ToastNotificationManagerCompat.OnActivated mit dessen Argumenten aus.
+// Nur die Glieder, die das Projekt aufruft.
+using System.Drawing;
+using System.Windows.Forms;
+
 namespace Microsoft.Toolkit.Uwp.Notifications;
 
 public class ToastContentBuilder
@@ -19,9 +24,68 @@ public class ToastContentBuilder
         return this;
     }
 
-    /// <summary>Druckt <c>[Hinweis] Texte | Knöpfe: Knopf (Argumente), …</c>.</summary>
-    public void Show() => Console.WriteLine("[Hinweis] " + string.Join(" | ", texte)
-        + (knoepfe.Count == 0 ? "" : " | Knöpfe: " + string.Join(", ", knoepfe.Select(k => $"{k.Inhalt} ({k.Argumente})"))));
+    /// <summary>Druckt <c>[Hinweis] Texte | Knöpfe: Knopf (Argumente), …</c> und zeigt das Fenster.</summary>
+    public void Show()
+    {
+        Console.WriteLine("[Hinweis] " + string.Join(" | ", texte)
+            + (knoepfe.Count == 0 ? "" : " | Knöpfe: " + string.Join(", ", knoepfe.Select(k => $"{k.Inhalt} ({k.Argumente})"))));
+        new ToastFenster(texte, knoepfe).Show();
+    }
+}
+
+/// <summary>Der Toast als kleines Fenster unten rechts, das sich nach acht Sekunden schließt.</summary>
+internal sealed class ToastFenster : Form
+{
+    private readonly System.Windows.Forms.Timer ende = new() { Interval = 8000 };
+
+    public ToastFenster(List<string> texte, List<ToastButton> knoepfe)
+    {
+        FormBorderStyle = FormBorderStyle.None;
+        StartPosition = FormStartPosition.Manual;
+        ShowInTaskbar = false;
+        TopMost = true;
+        BackColor = Color.White;
+        var liste = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(8) };
+        foreach (var text in texte)
+            liste.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(330, 0) });
+        foreach (var knopf in knoepfe)
+        {
+            var k = new Button { Text = knopf.Inhalt, AutoSize = true, TabStop = false };
+            k.Click += (_, _) =>
+            {
+                Close();
+                ToastNotificationManagerCompat.Aktivieren(knopf.Argumente.ToString());
+            };
+            liste.Controls.Add(k);
+        }
+        Controls.Add(liste);
+        Size = new Size(350, 24 + 22 * texte.Count + 32 * knoepfe.Count);
+        var feld = Screen.PrimaryScreen.WorkingArea;
+        Location = new Point(feld.Right - Width - 16, feld.Bottom - Height - 16);
+        ende.Tick += (_, _) => Close();
+        Shown += (_, _) => ende.Start();
+        FormClosed += (_, _) => ende.Dispose();
+    }
+
+    protected override bool ShowWithoutActivation => true;
+
+    // ein Popup (WS_POPUP) liegt unter X ohne Fensterverwaltung über allem, auch über Vollbildfenstern
+    protected override CreateParams CreateParams
+    {
+        get
+        {
+            var parameter = base.CreateParams;
+            parameter.Style |= unchecked((int)0x80000000);
+            return parameter;
+        }
+    }
+
+    // Mono gibt einem gezeigten Fenster trotzdem den Fokus (WM_SETFOCUS): gleich an den Vorgänger zurück
+    protected override void WndProc(ref Message m)
+    {
+        if (m.Msg == 0x0007 && FromHandle(m.WParam) is { } vorher) { vorher.Focus(); return; }
+        base.WndProc(ref m);
+    }
 }
 
 public class ToastButton
@@ -73,7 +137,8 @@ public delegate void OnActivated(ToastNotificationActivatedEventArgsCompat e);
 
 public static class ToastNotificationManagerCompat
 {
-#pragma warning disable CS0067 // ohne Windows klickt niemand eine Benachrichtigung an
     public static event OnActivated? OnActivated;
-#pragma warning restore CS0067
+
+    internal static void Aktivieren(string argumente) =>
+        OnActivated?.Invoke(new ToastNotificationActivatedEventArgsCompat { Argument = argumente });
 }

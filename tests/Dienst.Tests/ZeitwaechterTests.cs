@@ -139,6 +139,17 @@ public sealed class ZeitwaechterTests : IAsyncLifetime
     }
 
     [Fact]
+    public void HinweisMitAnfrageKnopfKommtEinmalMitDemWarnrahmen()
+    {
+        zustand.Zaehlen(null, 30);
+        Assert.DoesNotContain(Sammeln(1.5), b => b.Art == BefehlsArt.Hinweis);   // ohne Tageslimit nicht
+        zustand.Regeln = R("""{"tageslimit_minuten": 1}""");
+        Assert.True(Erwarten(BefehlsArt.Hinweis).AnfrageKnopf);
+        zustand.Zaehlen(null, 5);
+        Assert.DoesNotContain(Sammeln(), b => b.Art == BefehlsArt.Hinweis);
+    }
+
+    [Fact]
     public void AmEndeVerdienenUndMitNeuerZeitSchliessen()
     {
         zustand.Zaehlen(null, 60);

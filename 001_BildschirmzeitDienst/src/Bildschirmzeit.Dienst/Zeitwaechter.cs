@@ -141,6 +141,9 @@ internal sealed class Zeitwaechter : SicherDienst
             if (rest is > 0 and <= WarnungAb)
             {
                 begleiter.Senden(new Befehl(BefehlsArt.Rahmen, "Gleich ist die Bildschirmzeit um", rest.ToString()));
+                // Mit dem Rahmen einmal der Hinweis, mit dem das Kind Zeit verdienen oder anfragen kann.
+                if (!rahmenAn)
+                    begleiter.Hinweis("Gleich ist die Bildschirmzeit um", $"Noch {rest} Sekunden für heute.", anfrageKnopf: true);
                 rahmenAn = true;
             }
         }
