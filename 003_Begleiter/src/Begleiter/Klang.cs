@@ -15,10 +15,14 @@ internal static class Klang
     public static void Kauf() => Spielen(988, 1319);
     public static void Post() => Spielen(784, 587);
 
+    // Mono spielt ohne Soundkarte endlos ins Leere und hält dabei einen Faden des Pools fest: dann gar nicht erst.
+    private static readonly bool Tongeraet = Environment.OSVersion.Platform == PlatformID.Win32NT
+        || File.Exists("/proc/asound/cards") && !File.ReadAllText("/proc/asound/cards").Contains("no soundcards");
+
     // Die Töne nacheinander, je 90 ms, als WAV im Speicher; gespielt wird nebenher.
     private static void Spielen(params int[] toene)
     {
-        if (!An) return;
+        if (!An || !Tongeraet) return;
         _ = Task.Run(() =>
         {
             try
