@@ -65,7 +65,10 @@ public class BegleiterTests(Begleitung b) : IClassFixture<Begleitung>
             (() => b.Auf(() => b.Eintrag("Meine Welt").PerformClick()), new(BefehlsArt.TeamStand, Text: """{"verbunden":true}"""),
                 () => b.Fenster<WeltFenster>().Any(f => b.Feld<object?>("team", f) is not null)),
             (null, new(BefehlsArt.Rahmen, "Gleich ist Schluss", "90"),
-                () => b.Fenster<WarnRahmen>().Count == Screen.AllScreens.Length && Offen<Label>(t => t.StartsWith("Gleich ist Schluss  ·  noch 1:"))),
+                () => b.Fenster<WarnRahmen>().Count == Screen.AllScreens.Length && Offen<Label>(t => t.StartsWith("Gleich ist Schluss  ·  noch 1:"))
+                    // nur der Rahmen ist Fenster: die Mitte des Bildschirms bleibt frei
+                    && b.Auf(() => Screen.AllScreens.All(s => b.Fenster<Form>().All(f => !f.Visible || !f.Bounds.Contains(
+                        s.Bounds.Left + s.Bounds.Width / 2, s.Bounds.Top + s.Bounds.Height / 2))))),
             (null, new(BefehlsArt.Rahmen), () => b.Fenster<WarnRahmen>().Count == 0),
             (null, new(BefehlsArt.Restzeit, Text: "Noch 3 Min.", RestSekunden: 180),
                 () => b.Feld<ToolStripMenuItem>("restzeitEintrag").Text == "Noch 3 Min." && b.Feld<SpielzeitUhr>("uhr").Visible),
