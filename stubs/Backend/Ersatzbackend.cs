@@ -221,18 +221,24 @@ internal sealed class Funktionen(JsonObject d, JsonObject a, bool vollversion)
         return regeln;
     }
 
-    /// <summary>Bestanden ab mindest_aufgaben Aufgaben und mindest_anteil richtig; Bonus, solange Bonus-Module übrig sind, bis zur Tagesgrenze.</summary>
+    /// <summary>Bestanden ab mindest_aufgaben Aufgaben und mindest_anteil richtig; Bonus wie vom Begleiter angekündigt
+    /// (<see cref="Gemeinsam.LernStand.LohnFuer"/> der gelernten Minuten), solange Bonus-Module übrig sind, bis zur Tagesgrenze.</summary>
     private JsonNode Lernmodul()
     {
         var lernen = Obj(Regeln, "lernen");
         int aufgaben = Zahl(a["p_aufgaben"]), grenze = Zahl(Einstellungen["bonus_grenze_minuten"], 60);
         var bestanden = aufgaben >= Zahl(Einstellungen["mindest_aufgaben"], 5)
-            && Zahl(a["p_richtig"]) >= aufgaben * Dezimal(Einstellungen["mindest_anteil"], 0.7);
+            && Zahl(a["p_richtig"]) >= aufgaben * Dezimal(Einstellungen["mindest_anteil"], 0.5);
         var heute = T("p_datum") == T(d["tag"]);
         var morgen = Ja(a["p_morgen"]);
         var bisher = morgen ? Zahl(d["morgen_bonus_minuten"]) : Zahl(Regeln["bonus_minuten"]);
+        // Gelernt: die ganze Dauer; bei früh geschlossener Runde die ganzen aktiven Minuten, die der Begleiter gutschreibt
+        var gelernt = Math.Min(Zahl(a["p_dauer"], Zahl(lernen["minuten"])), (Zahl(a["p_sekunden_aktiv"]) + 5) / 60);
+        var lohn = new Gemeinsam.LernStand(true, 0, [], Zahl(lernen["minuten"]), Zahl(lernen["bonus_minuten"]),
+            Math.Max(0, Zahl(lernen["bonus_module"]) - Zahl(Regeln["bonus_module_heute"])), false, Faktor: Dezimal(lernen["faktor"], 1),
+            BonusBasis: Zahl(lernen["bonus_basis"]), BonusRest: Zahl(lernen["bonus_rest"], -1)).LohnFuer(gelernt);
         var bonus = bestanden && heute && Zahl(Regeln["bonus_module_heute"]) < Zahl(lernen["bonus_module"])
-            ? Math.Max(0, Math.Min(Zahl(lernen["bonus_minuten"]), grenze - bisher)) : 0;
+            ? Math.Max(0, Math.Min(lohn, grenze - bisher)) : 0;
         var tagesgrenze = false;
         if (bestanden && heute)
         {

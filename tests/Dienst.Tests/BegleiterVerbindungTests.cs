@@ -25,8 +25,8 @@ public sealed class BegleiterVerbindungTests
 
         dienst.Supabase.Url = url;
         await dienst.Sync.StartAsync(default);
-        Assert.Contains("10 Minuten Spielzeit dazubekommen", (await dienst.Kind.Hinweis("Zeit verdient!")).Text);
-        Assert.Equal(10, dienst.Zustand.Regeln.BonusMinuten);
+        Assert.Contains("3 Minuten Spielzeit dazubekommen", (await dienst.Kind.Hinweis("Zeit verdient!")).Text);
+        Assert.Equal(3, dienst.Zustand.Regeln.BonusMinuten);
         Assert.Single(dienst.Eltern()["gemeldet"]!["lernmodule"]!.AsArray());
     }
 
