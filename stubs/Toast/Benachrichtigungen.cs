@@ -34,16 +34,10 @@ public class ToastContentBuilder
 }
 
 /// <summary>Der Toast als kleines Fenster unten rechts, das sich nach acht Sekunden schließt.</summary>
-internal sealed class ToastFenster : Form
+internal sealed class ToastFenster : Bildschirmzeit.Begleiter.Schwebend
 {
-    private readonly System.Windows.Forms.Timer ende = new() { Interval = 8000 };
-
-    public ToastFenster(List<string> texte, List<ToastButton> knoepfe)
+    public ToastFenster(List<string> texte, List<ToastButton> knoepfe) : base(8000)
     {
-        FormBorderStyle = FormBorderStyle.None;
-        StartPosition = FormStartPosition.Manual;
-        ShowInTaskbar = false;
-        TopMost = true;
         BackColor = Color.White;
         var liste = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(8) };
         foreach (var text in texte)
@@ -62,29 +56,6 @@ internal sealed class ToastFenster : Form
         Size = new Size(350, 24 + 22 * texte.Count + 32 * knoepfe.Count);
         var feld = Screen.PrimaryScreen.WorkingArea;
         Location = new Point(feld.Right - Width - 16, feld.Bottom - Height - 16);
-        ende.Tick += (_, _) => Close();
-        Shown += (_, _) => ende.Start();
-        FormClosed += (_, _) => ende.Dispose();
-    }
-
-    protected override bool ShowWithoutActivation => true;
-
-    // ein Popup (WS_POPUP) liegt unter X ohne Fensterverwaltung über allem, auch über Vollbildfenstern
-    protected override CreateParams CreateParams
-    {
-        get
-        {
-            var parameter = base.CreateParams;
-            parameter.Style |= unchecked((int)0x80000000);
-            return parameter;
-        }
-    }
-
-    // Mono gibt einem gezeigten Fenster trotzdem den Fokus (WM_SETFOCUS): gleich an den Vorgänger zurück
-    protected override void WndProc(ref Message m)
-    {
-        if (m.Msg == 0x0007 && FromHandle(m.WParam) is { } vorher) { vorher.Focus(); return; }
-        base.WndProc(ref m);
     }
 }
 

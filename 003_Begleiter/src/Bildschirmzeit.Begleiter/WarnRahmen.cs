@@ -5,11 +5,11 @@ namespace Bildschirmzeit.Begleiter;
 /// Mitte der Titel und die Sekunden bis zum Ende. Nur der Rahmen ist Fenster, der Rest
 /// des Bildschirms bleibt bedienbar.
 /// </summary>
-internal sealed class WarnRahmen : Effekte.Schwebend
+internal sealed class WarnRahmen : Schwebend
 {
     private const int Breite = 8;
     private readonly Label schild;
-    private readonly Effekte.Schwebend[] kanten;
+    private readonly Schwebend[] kanten;
     private readonly System.Windows.Forms.Timer takt = new() { Interval = 1000 };
     private string titel = "";
     private DateTime ende = DateTime.UtcNow;
@@ -29,7 +29,7 @@ internal sealed class WarnRahmen : Effekte.Schwebend
         {
             new Rectangle(feld.Left, feld.Top, feld.Width, Breite), new Rectangle(feld.Left, feld.Bottom - Breite, feld.Width, Breite),
             new Rectangle(feld.Left, feld.Top, Breite, feld.Height), new Rectangle(feld.Right - Breite, feld.Top, Breite, feld.Height),
-        }.Select(k => new Effekte.Schwebend { Bounds = k, BackColor = BackColor }).ToArray();
+        }.Select(k => new Schwebend { Bounds = k, BackColor = BackColor }).ToArray();
         Shown += (_, _) => { foreach (var k in kanten) k.Show(); };
         takt.Tick += (_, _) => Zeigen();
     }
