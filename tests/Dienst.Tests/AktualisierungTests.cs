@@ -86,7 +86,7 @@ public sealed class AktualisierungTests : IAsyncLifetime
         aktualisierung.JetztSuchen(meldenAnKind: true);
         await aktualisierung.StartAsync(default);
         Assert.Equal("Update wird geladen", await Hinweis());
-        Assert.Equal("Tendaroo ist aktuell", await Hinweis());
+        Assert.Equal("Update gerade nicht möglich", await Hinweis());
         Assert.Empty(Directory.GetFiles(Datenordner.Datei("update")));
         Assert.False(File.Exists(Cmd));
     }

@@ -72,6 +72,15 @@ public sealed class SynchronisierungTests
         Assert.Equal("Hund füttern", (await dienst.Kind.Warten(b => b.Art == BefehlsArt.NeueAufgabe)).Titel);
         await dienst.Kind.Warten(b => b.Art == BefehlsArt.Effekt && b.Titel == "Teamziel geschafft!");
         Assert.Equal("offen", dienst.Zustand.Regeln.Aufgaben.Single(a => a.Titel == "Blumen gießen").Status);
+
+        // Entkoppelt (es gilt wieder regeln.json), dann mit einem neuen Gerät gekoppelt: dessen Zugang, die Regeln der Eltern.
+        File.Delete(Datenordner.Datei("geraet.json"));
+        File.Delete(Datenordner.Datei("regeln.json"));
+        await Aufbau.Bis(() => File.Exists(Datenordner.Datei("regeln.json")) && dienst.Zustand.Regeln.TageslimitMinuten is null);
+        dienst.ElternAendern(e => { e["refresh_token"] = "geraet-2"; e["access_token"] = "neues-geraet"; });
+        File.WriteAllText(Datenordner.Datei("geraet.json"), """{"geraet_id":"22222222-3333-4444-8555-666666666666","refresh_token":"geraet-2"}""");
+        await Aufbau.Bis(() => dienst.Zustand.Regeln.TageslimitMinuten == 60);
+        Assert.NotEqual("geraet-2", Geraetezugang.Laden()!.RefreshToken);
     }
 
     /// <summary>Schreibt die Datei mit einem sicher neuen Änderungszeitpunkt.</summary>

@@ -151,7 +151,7 @@ internal class Aktualisierung : SicherDienst
         catch (ArgumentException) { return false; }
     }
 
-    /// <summary>Prüfen, laden, verifizieren. Liefert den Pfad des Setups oder null.</summary>
+    /// <summary>Prüfen, laden, verifizieren. Liefert den Pfad des Setups oder null, wenn es nichts Neues gibt; ein abgelehntes Setup wirft.</summary>
     private async Task<string?> NeueVersionHolen(CancellationToken stop)
     {
         // Verbindungsfehler fängt der Aufrufer ab
@@ -170,7 +170,7 @@ internal class Aktualisierung : SicherDienst
         var pruefsumme = tendaroo.GetProperty("sha256").GetString()!.ToLowerInvariant();
         // Nur Downloads von der eigenen Seite
         if (!adresse.StartsWith(Seite, StringComparison.OrdinalIgnoreCase) ||
-            pruefsumme.Length != 64) return null;
+            pruefsumme.Length != 64) throw new InvalidDataException($"Update {neu}: Adresse oder Prüfsumme abgelehnt");
 
         var ordner = Directory.CreateDirectory(Datenordner.Datei("update")).FullName;
         var datei = Path.Combine(ordner, $"Tendaroo-Setup-{neu}.exe");
@@ -192,7 +192,7 @@ internal class Aktualisierung : SicherDienst
             {
                 File.Delete(teil);
                 log.LogWarning("Update {Neu}: Prüfsumme stimmt nicht – verworfen", neu);
-                return null;
+                throw new InvalidDataException($"Update {neu}: Prüfsumme stimmt nicht");
             }
             File.Move(teil, datei, overwrite: true);
         }

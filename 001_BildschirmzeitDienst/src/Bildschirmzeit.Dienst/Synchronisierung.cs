@@ -24,6 +24,7 @@ internal partial class Synchronisierung : SicherDienst {
     private readonly LernPakete lernPakete = new();
     private string? accessToken;
     private DateTime accessTokenGueltigBis;
+    private Guid? accessTokenFuerGeraet;
     private readonly SemaphoreSlim anmeldeSperre = new(1, 1);
     private readonly Dictionary<Guid, string> bekannteAnfragen = new();
     private readonly Dictionary<Guid, string> bekannteAufgaben = new();
@@ -99,6 +100,7 @@ internal partial class Synchronisierung : SicherDienst {
                 var zugang = Geraetezugang.Laden();
                 if (zugang is null) {
                     warGekoppelt = false;
+                    regelnHash = null; // nach dem nächsten Koppeln die Regeln ganz neu holen
                     signal.KindSetzen(null, stop);
                     // Noch ohne Kopplung die lokale Vorlage benutzen; danach hält sie der Server-Abgleich.
                     LokaleRegelnNeuLaden();
@@ -153,12 +155,14 @@ internal partial class Synchronisierung : SicherDienst {
     private async Task<string> AccessTokenHolen(Backend backend, Geraetezugang zugang, CancellationToken stop) {
         await anmeldeSperre.WaitAsync(stop);
         try {
-            if (accessToken is null || DateTime.UtcNow >= accessTokenGueltigBis) {
+            // Neu gekoppelt → der Token des alten Geräts gilt nicht mehr.
+            if (accessToken is null || DateTime.UtcNow >= accessTokenGueltigBis || accessTokenFuerGeraet != zugang.GeraetId) {
                 var backendAnmeldung = await backend.Erneuern(zugang.RefreshToken, stop);
                 zugang.RefreshToken = backendAnmeldung.RefreshToken;
                 zugang.Speichern();
                 accessToken = backendAnmeldung.AccessToken;
                 accessTokenGueltigBis = DateTime.UtcNow.AddSeconds(backendAnmeldung.GueltigSekunden - 120);
+                accessTokenFuerGeraet = zugang.GeraetId;
             }
             return accessToken;
         } finally {

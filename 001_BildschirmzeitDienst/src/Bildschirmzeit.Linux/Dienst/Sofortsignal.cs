@@ -37,6 +37,7 @@ internal sealed class Sofortsignal
     if (neu == kind) return;
     kind = neu;
     verbindung?.Cancel();
+    verbindung?.Dispose();
     verbindung = null;
     if (neu is not { } id || !einstellungen.Vorhanden) return;
     verbindung = CancellationTokenSource.CreateLinkedTokenSource(stop);
