@@ -258,6 +258,17 @@ public class BegleiterTests(Begleitung b) : IClassFixture<Begleitung>
             b.Warten(() => b.Fenster<VerdienFenster>().Count > 0, "Zeit ist um als Karte");
             Klicken<RundKnopf>(b.Fenster<VerdienFenster>().Single(f => f.ShowInTaskbar), "Mehr Zeit anfragen");
             Assert.Single(b.Fenster<AnfrageFenster>());
+
+            // Kommen neue Aufgaben, solange die Seite noch lädt, zeigt die Karte schon diese.
+            var karte = b.Auf(() =>
+            {
+                var f = new VerdienFenster(Screen.PrimaryScreen!, true, "Mia", Stand(), [], new WeltStand(), () => { }, () => { }, () => { });
+                f.AufgabenAktualisieren([new AufgabeInfo { Id = Guid.NewGuid(), Titel = "Tisch decken" }]);
+                f.Show();
+                return f;
+            });
+            Assert.True(b.Auf(() => Begleitung.Finden<RundKnopf>(karte, k => k.Text == "Familienaufgabe melden (1)") is not null));
+            b.Auf(karte.Freigeben);
         });
         b.Senden(new Befehl(BefehlsArt.VerdienenSchliessen));
         b.Warten(() => b.Fenster<VerdienFenster>().Count == 0, "freigegeben");

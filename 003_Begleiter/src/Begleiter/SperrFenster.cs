@@ -626,7 +626,9 @@ internal sealed class LernFenster : Form
 
     private void NeueLeseAufgabe()
     {
-        leseAufgabe = lesen.Naechste();
+        // ist das Mikrofon ausgefallen, kein „Lies laut vor“ mehr
+        do leseAufgabe = lesen.Naechste();
+        while (leseAufgabe.Art == "laut" && zuhoerer == null);
         lautVersuch = 0;
         wartet = false;
         nachVorlesenHoeren = false;

@@ -81,7 +81,7 @@ internal sealed class LerncenterFenster : Form
                 e.State = e.PermissionKind == CoreWebView2PermissionKind.Camera
                     ? CoreWebView2PermissionState.Allow
                     : CoreWebView2PermissionState.Deny;
-            c.NavigationCompleted += (_, _) => { geladen = true; RestzeitSenden(); };
+            c.NavigationCompleted += (_, _) => { geladen = true; RestzeitSenden(); Zeichnen(); };
             bereit = true;
             Zeichnen();
             senden(new Meldung(MeldungsArt.WeltLaden));
@@ -272,7 +272,7 @@ internal sealed class LerncenterFenster : Form
         letzterInhalt = inhalt;
         if (erstes) browser.CoreWebView2.NavigateToString(Design.Mit(Seite(inhalt)));
         else if (geladen) browser.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { inhalt }));
-        else letzterInhalt = null;     // wird beim ersten Laden nachgereicht
+        else letzterInhalt = "";       // noch nicht auf der Seite: wird beim ersten Laden nachgereicht
     }
 
     /// <summary>„+30 Min. Spielzeit · ★ 2" – der Lohn einer Aufgabe oder Challenge auf einen Blick.</summary>

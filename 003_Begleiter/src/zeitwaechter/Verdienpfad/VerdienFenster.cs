@@ -52,7 +52,7 @@ internal sealed class VerdienFenster : Form
                     case "fertig": WindowsInfo.Sperren(); break;
                 }
             },
-            () => KarteZeigen(name, lernen, aufgaben, lernenOeffnen, aufgabenOeffnen, anfrageOeffnen));
+            () => KarteZeigen(name, lernen, this.aufgaben, lernenOeffnen, aufgabenOeffnen, anfrageOeffnen));
         Controls.Add(seite);
 
         Load += async (_, _) => await seite.Starten();
