@@ -191,8 +191,7 @@ internal class Aktualisierung : SicherDienst
             if (await Pruefsumme(teil) != pruefsumme)
             {
                 File.Delete(teil);
-                log.LogWarning("Update {Neu}: Prüfsumme stimmt nicht – verworfen", neu);
-                throw new InvalidDataException($"Update {neu}: Prüfsumme stimmt nicht");
+                throw new InvalidDataException($"Update {neu}: Prüfsumme stimmt nicht – verworfen"); // der Aufrufer protokolliert
             }
             File.Move(teil, datei, overwrite: true);
         }
