@@ -77,14 +77,14 @@ internal static class Kaufschutz
     /// </summary>
     private static string OhneAbschnitt(string text)
     {
-        var Genug = text.IndexOf(Anfang, StringComparison.Ordinal);
-        if (Genug < 0)
+        var von = text.IndexOf(Anfang, StringComparison.Ordinal);
+        if (von < 0)
         {
             return text;
         }
-        var verankert = text.IndexOf(Ende, Genug, StringComparison.Ordinal);
-        verankert = verankert < 0 ? text.Length : verankert + Ende.Length;
-        return (text[..Genug].TrimEnd() + Environment.NewLine + text[verankert..].TrimStart('\r', '\n')).TrimEnd() + Environment.NewLine;
+        var bis = text.IndexOf(Ende, von, StringComparison.Ordinal);
+        bis = bis < 0 ? text.Length : bis + Ende.Length;
+        return (text[..von].TrimEnd() + Environment.NewLine + text[bis..].TrimStart('\r', '\n')).TrimEnd() + Environment.NewLine;
     }
 
     [DllImport("dnsapi.dll", EntryPoint = "DnsFlushResolverCache")]

@@ -28,15 +28,15 @@ internal class LernPakete
     /// <summary>Die Lern-Pakete beim Backend abfragen. Gibt zurück, ob sich etwas geändert hat.</summary>
     public async Task<bool> Aktualisieren(Backend backend, string token, IReadOnlyList<string> faecher, CancellationToken stop)
     {
-        var algorithmisch = DateTime.UtcNow;
-        var sortierfolge = string.Join(",", faecher);
-        if (sortierfolge == zuletztFaecher && zuletztGefragt is { } algebraisch && algorithmisch - algebraisch < Abstand)
+        var jetzt = DateTime.UtcNow;
+        var faecherText = string.Join(",", faecher);
+        if (faecherText == zuletztFaecher && zuletztGefragt is { } zuletzt && jetzt - zuletzt < Abstand)
         {
             return false;
         }
 
-        zuletztGefragt = algorithmisch;
-        zuletztFaecher = sortierfolge;
+        zuletztGefragt = jetzt;
+        zuletztFaecher = faecherText;
         try
         {
             Dictionary<string, int> versionen;

@@ -21,12 +21,12 @@ sealed class DateiProtokoll : ILoggerProvider
         {
             try
             {
-                var tag_ = DateOnly.FromDateTime(DateTime.Now);
-                if (schreiber == null || tag_ != tag)
+                var heute = DateOnly.FromDateTime(DateTime.Now);
+                if (schreiber == null || heute != tag)
                 {
                     schreiber?.Dispose();
-                    tag = tag_;
-                    schreiber = new StreamWriter(Datenordner.Datei($"protokoll-{tag_:yyyy-MM-dd}.txt"),
+                    tag = heute;
+                    schreiber = new StreamWriter(Datenordner.Datei($"protokoll-{heute:yyyy-MM-dd}.txt"),
                         append: true, encoding: new System.Text.UTF8Encoding(true))
                     { AutoFlush = true };
 

@@ -11,9 +11,9 @@ internal static class SichereDatei
 {
     public static void Schreiben(string pfad, string inhalt)
     {
-        var merker = pfad + ".neu";
-        File.WriteAllText(merker, inhalt);
-        File.Move(merker, pfad, true);
+        var nebendatei = pfad + ".neu";
+        File.WriteAllText(nebendatei, inhalt);
+        File.Move(nebendatei, pfad, true);
     }
 
     /// <summary>

@@ -130,8 +130,8 @@ internal partial class Synchronisierung : SicherDienst {
 
     /// <summary>Beim Start: zuerst die vom Server bestätigten Regeln, sonst die lokalen.</summary>
     private void RegelnBeimStartLaden() {
-        if (Geraetezugang.Laden() is not null && SichereDatei.Lesen(ServerRegeln, Regeln.AusJson, true) is { } bestätigt)
-            zustand.Regeln = bestätigt;
+        if (Geraetezugang.Laden() is not null && SichereDatei.Lesen(ServerRegeln, Regeln.AusJson, true) is { } bestaetigt)
+            zustand.Regeln = bestaetigt;
         else
             LokaleRegelnNeuLaden();
     }
@@ -204,8 +204,8 @@ internal partial class Synchronisierung : SicherDienst {
             var version = Aktualisierung.EigeneVersion;
             var parameter = new { p_version = $"{version.Major}.{version.Minor}.{Math.Max(0, version.Build)}" };
             try {
-                var antwortendes = await backend.Rpc("geraet_melden", parameter, token, stop);
-                zustand.UpdateKanal = antwortendes.ValueKind == JsonValueKind.String && antwortendes.GetString() == "test" ? "test" : "stabil";
+                var kanal = await backend.Rpc("geraet_melden", parameter, token, stop);
+                zustand.UpdateKanal = kanal.ValueKind == JsonValueKind.String && kanal.GetString() == "test" ? "test" : "stabil";
                 versionNaechsterVersuch = DateTime.UtcNow.AddHours(6);
             }
             catch (BackendFehler) {
@@ -244,18 +244,18 @@ internal partial class Synchronisierung : SicherDienst {
     /// </summary>
     private async Task TeamPruefen(Backend backend, string token, CancellationToken stop) {
         try {
-            var t = await backend.Rpc("team_abrufen", new { p_datum = DateOnly.FromDateTime(DateTime.Now) }, token, stop);
-            if (!t.TryGetProperty("verbunden", out var verbunden) || !verbunden.GetBoolean())
+            var team = await backend.Rpc("team_abrufen", new { p_datum = DateOnly.FromDateTime(DateTime.Now) }, token, stop);
+            if (!team.TryGetProperty("verbunden", out var verbunden) || !verbunden.GetBoolean())
                 return;
-            var ziel = t.GetProperty("ziel").GetInt32();
-            var sterne = t.GetProperty("sterne").GetInt32();
-            var woche = t.GetProperty("woche_start").GetString() ?? "";
+            var ziel = team.GetProperty("ziel").GetInt32();
+            var sterne = team.GetProperty("sterne").GetInt32();
+            var woche = team.GetProperty("woche_start").GetString() ?? "";
             if (ziel == 0 || sterne < ziel)
                 return;
             if (System.IO.File.Exists(TeamGefeiertDatei) && System.IO.File.ReadAllText(TeamGefeiertDatei).Trim() == woche)
                 return;
             System.IO.File.WriteAllText(TeamGefeiertDatei, woche);
-            var bonus = t.GetProperty("bonus").GetInt32();
+            var bonus = team.GetProperty("bonus").GetInt32();
             begleiter.Senden(new Befehl(BefehlsArt.Effekt, "Teamziel geschafft!",
                 $"Ihr habt zusammen {sterne} Sterne gesammelt – du bekommst {bonus} Bonussterne!"));
             log.LogInformation("Teamziel der Woche erreicht.");
@@ -322,7 +322,7 @@ internal partial class Synchronisierung : SicherDienst {
         var melden = neue.Where(a => !a.Challenge && a.Status is null or "abgelehnt").ToList();
         if (melden.Count == 0)
             return;
-        string überschrift, gesichert;
+        string ueberschrift, text;
         if (melden.Count == 1) {
             var aufgabe = melden[0];
             var belohnung = new List<string>();
@@ -330,14 +330,14 @@ internal partial class Synchronisierung : SicherDienst {
                 belohnung.Add($"+{aufgabe.BonusMinuten} Min. Spielzeit");
             if (aufgabe.Sterne > 0)
                 belohnung.Add($"★ {aufgabe.Sterne} Sterne");
-            überschrift = aufgabe.Titel;
-            gesichert = belohnung.Count > 0 ? "Belohnung: " + string.Join(" · ", belohnung) : "Deine Familie zählt auf dich!";
+            ueberschrift = aufgabe.Titel;
+            text = belohnung.Count > 0 ? "Belohnung: " + string.Join(" · ", belohnung) : "Deine Familie zählt auf dich!";
         }
         else {
-            überschrift = $"{melden.Count} neue Aufgaben";
-            gesichert = string.Join(" · ", melden.Take(3).Select(a => a.Titel)) + (melden.Count > 3 ? " …" : "");
+            ueberschrift = $"{melden.Count} neue Aufgaben";
+            text = string.Join(" · ", melden.Take(3).Select(a => a.Titel)) + (melden.Count > 3 ? " …" : "");
         }
-        begleiter.Senden(new Befehl(BefehlsArt.NeueAufgabe, überschrift, gesichert));
+        begleiter.Senden(new Befehl(BefehlsArt.NeueAufgabe, ueberschrift, text));
     }
 
     private void AufgabenAntwortenMelden(List<AufgabeInfo> aufgaben) {
@@ -355,10 +355,10 @@ internal partial class Synchronisierung : SicherDienst {
                     belohnung.Add($"{aufgabe.Sterne} Sterne");
                 begleiter.Hinweis("Super gemacht!", $"„{aufgabe.Titel}“ wurde bestätigt." +
                     (belohnung.Count > 0 ? " Du bekommst " + string.Join(" und ", belohnung) + "." : ""));
-                var FreudenTexte = new List<string> { $"„{aufgabe.Titel}“ ✓" };
-                if (aufgabe.BonusMinuten > 0) FreudenTexte.Add($"+{aufgabe.BonusMinuten} Min.");
-                if (aufgabe.Sterne > 0) FreudenTexte.Add($"★ {aufgabe.Sterne}");
-                begleiter.Senden(new Befehl(BefehlsArt.Effekt, "Super gemacht!", string.Join(" · ", FreudenTexte)));
+                var freudenTexte = new List<string> { $"„{aufgabe.Titel}“ ✓" };
+                if (aufgabe.BonusMinuten > 0) freudenTexte.Add($"+{aufgabe.BonusMinuten} Min.");
+                if (aufgabe.Sterne > 0) freudenTexte.Add($"★ {aufgabe.Sterne}");
+                begleiter.Senden(new Befehl(BefehlsArt.Effekt, "Super gemacht!", string.Join(" · ", freudenTexte)));
             }
             else if (aufgabe.Status == "abgelehnt")
                 begleiter.Hinweis("Noch nicht ganz", $"„{aufgabe.Titel}“ wurde nicht bestätigt. Versuch es noch einmal!");
@@ -387,7 +387,7 @@ internal partial class Synchronisierung : SicherDienst {
             var token = await AccessTokenHolen(backend, zugang, CancellationToken.None);
             // Höchstens 15 Minuten vor Schluss gelernt: die Bonuszeit gilt erst für morgen.
             var schluss = datum == DateOnly.FromDateTime(DateTime.Now) ? zustand.Regeln.SchlussHeuteAb(DateTime.Now) : null;
-            bool morgen = schluss is { } s && s - DateTime.Now <= TimeSpan.FromMinutes(15);
+            bool morgen = schluss is { } s && s - DateTime.Now <= TimeSpan.FromMinutes(LernStand.SchlussPufferMinuten);
             var args = new Dictionary<string, object?> {
                 ["p_datum"] = datum, ["p_fach"] = ergebnis.Fach, ["p_sekunden_aktiv"] = ergebnis.SekundenAktiv,
                 ["p_aufgaben"] = ergebnis.Aufgaben, ["p_richtig"] = ergebnis.Richtig, ["p_fehler"] = ergebnis.Fehler,
@@ -412,8 +412,8 @@ internal partial class Synchronisierung : SicherDienst {
             }
             var nachher = RestMinuten();
             log.LogInformation("Restzeit vorher {Vorher} Min., nachher {Nachher} Min.", vorher, nachher);
-            var restText = vorher is { } v2 && nachher is { } n2
-                ? $" Deine Spielzeit: vorher {v2} Min. → jetzt noch {n2} Min." : "";
+            var restText = vorher is { } vorherMin && nachher is { } nachherMin
+                ? $" Deine Spielzeit: vorher {vorherMin} Min. → jetzt noch {nachherMin} Min." : "";
             bool tagesgrenze = antwort.TryGetProperty("tagesgrenze", out var tg) && tg.ValueKind == JsonValueKind.True;
             if (morgen)
                 begleiter.Hinweis("Zeit für morgen!", $"Super gelernt! Heute ist ab {schluss:HH:mm} Uhr Schluss – deine {bonus} Minuten Spielzeit bekommst du morgen.");

@@ -28,7 +28,7 @@ public record LernStand(
     public int[] Dauern {
         get {
             var liste = new List<int>();
-            liste.AddRange(new[] { 5, 10, SchlussPufferMinuten, 20, 30, Minuten }.Distinct().Order().Where(d => !Pflicht || d >= Minuten));
+            liste.AddRange(new[] { 5, 10, 15, 20, 30, Minuten }.Distinct().Order().Where(d => !Pflicht || d >= Minuten));
             return liste.ToArray();
         }
     }
@@ -37,9 +37,9 @@ public record LernStand(
     // dann mit Faktor aufgerundet — jedes Modul mit Bonus bringt mindestens eine Minute
     public int LohnFuer(int dauer) {
         if (BonusBasis > 0 && Minuten > 0) {
-            int b = (int) Math.Round((double) BonusBasis * dauer / Minuten, MidpointRounding.AwayFromZero);
-            if (BonusRest >= 0) b = Math.Min(b, BonusRest);
-            return b > 0 ? Math.Max(1, (int) Math.Ceiling(b * Faktor)) : 0;
+            int bonus = (int) Math.Round((double) BonusBasis * dauer / Minuten, MidpointRounding.AwayFromZero);
+            if (BonusRest >= 0) bonus = Math.Min(bonus, BonusRest);
+            return bonus > 0 ? Math.Max(1, (int) Math.Ceiling(bonus * Faktor)) : 0;
         }
         if (BonusModuleUebrig <= 0) return 0; // ohne Basis und ohne übrige Bonus-Module gibt es nichts
         return (int) Math.Round((double) BonusMinuten * dauer / Math.Max(1, Minuten), MidpointRounding.AwayFromZero);
