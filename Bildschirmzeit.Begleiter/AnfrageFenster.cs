@@ -2,7 +2,7 @@ namespace Bildschirmzeit.Begleiter;
 
 internal sealed class AnfrageFenster : Form
 {
-    private static readonly Color Petrol = Color.FromArgb(14, 99, 119);
+    private static readonly Color Petrol = Stil.Petrol;
     private static readonly Color Leise = Color.FromArgb(89, 98, 109);
 
     public AnfrageFenster(Action<int, string> senden)

@@ -57,23 +57,23 @@ internal sealed class BegleiterKontext : ApplicationContext {
         ServerInhalte.AusSpeicher();
         restzeitEintrag = new ToolStripMenuItem("Dalrolix") { Enabled = false };
         weltEintrag = new ToolStripMenuItem("Meine Welt …", null!, (_, _) => WeltOeffnen()) { Visible = false };
-        var menü = new ContextMenuStrip();
-        menü.Items.Add(new ToolStripMenuItem("Lernbereich öffnen", null!, (_, _) => LerncenterOeffnen()) {
-            Font = new Font(menü.Font, FontStyle.Bold),
+        var menue = new ContextMenuStrip();
+        menue.Items.Add(new ToolStripMenuItem("Lernbereich öffnen", null!, (_, _) => LerncenterOeffnen()) {
+            Font = new Font(menue.Font, FontStyle.Bold),
         });
-        menü.Items.Add(restzeitEintrag);
-        menü.Items.Add(new ToolStripSeparator());
-        menü.Items.Add(weltEintrag);
-        menü.Items.Add("Mehr Zeit anfragen …", null!, (_, _) => AnfrageOeffnen());
-        menü.Items.Add("Spielzeit-Uhr anzeigen", null!, (_, _) => { SpielzeitUhr.HeuteAus = false; uhr.Aktualisieren(); });
-        menü.Items.Add(new ToolStripSeparator());
-        menü.Items.Add("Nach Updates suchen", null!, (_, _) => Senden(new Meldung(MeldungsArt.UpdateSuchen)));
-        menü.Items.Add(new ToolStripMenuItem("Version " + VersionText) { Enabled = false });
+        menue.Items.Add(restzeitEintrag);
+        menue.Items.Add(new ToolStripSeparator());
+        menue.Items.Add(weltEintrag);
+        menue.Items.Add("Mehr Zeit anfragen …", null!, (_, _) => AnfrageOeffnen());
+        menue.Items.Add("Spielzeit-Uhr anzeigen", null!, (_, _) => { SpielzeitUhr.HeuteAus = false; uhr.Aktualisieren(); });
+        menue.Items.Add(new ToolStripSeparator());
+        menue.Items.Add("Nach Updates suchen", null!, (_, _) => Senden(new Meldung(MeldungsArt.UpdateSuchen)));
+        menue.Items.Add(new ToolStripMenuItem("Version " + VersionText) { Enabled = false });
 
         symbol = new NotifyIcon {
             Icon = SymbolZeichnen(),
             Text = "Dalrolix",
-            ContextMenuStrip = menü,
+            ContextMenuStrip = menue,
             Visible = true,
         };
         symbol.DoubleClick += (_, _) => LerncenterOeffnen();
@@ -199,7 +199,7 @@ internal sealed class BegleiterKontext : ApplicationContext {
                     letzteWelt = befehl.Welt;
                     try { Directory.CreateDirectory(Path.GetDirectoryName(WeltDatei)!); SichereDatei.Schreiben(WeltDatei, Leitung.AlsZeile(letzteWelt)); } catch (IOException) { }
                     foreach (var f in auswahl) f.WeltAktualisieren(letzteWelt);
-                    foreach (var f2 in verdienen) f2.WeltAktualisieren(letzteWelt);
+                    foreach (var f in verdienen) f.WeltAktualisieren(letzteWelt);
                 }
                 if (weltFenster is { IsDisposed: false })
                     weltFenster.Aktualisieren(befehl.Welt, befehl.Text);

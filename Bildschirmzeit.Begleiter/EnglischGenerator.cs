@@ -125,9 +125,9 @@ internal class EnglischGenerator : ILernQuelle
         if (typ == 4)
         {
             var (en, de) = saetze[zufall.Next(saetze.Count)];
-            var ueberprueder = saetze.Where(s => s.En != en).OrderBy(_ => zufall.Next())
+            var falscheSaetze = saetze.Where(s => s.En != en).OrderBy(_ => zufall.Next())
                 .Select(s => s.De).Take(3);
-            var (optionen, antwort) = Mischen(ueberprueder.Prepend(de));
+            var (optionen, antwort) = Mischen(falscheSaetze.Prepend(de));
             return new LeseAufgabe("wahl", "💬", null, en,
                 "Was heißt das auf Deutsch?", optionen, antwort, "Sätze verstehen", en, false, null, null, "en");
         }

@@ -33,26 +33,26 @@ internal class FaktenGenerator : ILernQuelle
         var maxSchwer = stufe is 1 or 3 ? 2 : 1;       // Stufe 1 und 3: auch schwere Sätze
         var passend = alle.Where(s => s.Stufe <= maxSchwer && (mitFalsch || s.Art != SatzArt.Falsch)).ToList();
         // Kein Satz innerhalb von ~3/4 des erreichbaren Pools wiederholen.
-        var merkens = Math.Max(5, passend.Count * 3 / 4);
-        while (zuletzt.Count > merkens) zuletzt.Dequeue();
+        var merkGrenze = Math.Max(5, passend.Count * 3 / 4);
+        while (zuletzt.Count > merkGrenze) zuletzt.Dequeue();
         var frisch = passend.Where(s => !zuletzt.Contains(s.Satz)).ToList();
         if (frisch.Count == 0) frisch = passend;         // (bei winzigem Pool: besser Wiederholung als Absturz)
         var arten = frisch.Select(s => s.Art).Distinct().ToList();
         var art = arten[zufall.Next(arten.Count)];       // gleiche Chance für jede vorkommende Art
-        var fakt = frisch.Where(s => s.Art == art).OrderBy(_ => zufall.Next()).First();
+        var richtig = frisch.Where(s => s.Art == art).OrderBy(_ => zufall.Next()).First();
         var rest = passend.Where(s => s.Art != art).OrderBy(s => zuletzt.Contains(s.Satz) ? 1 : 0)
             .ThenBy(_ => zufall.Next()).Take(3).ToList();
-        zuletzt.Enqueue(fakt.Satz);
-        var optionen = rest.Prepend(fakt).OrderBy(_ => zufall.Next()).ToArray();
+        zuletzt.Enqueue(richtig.Satz);
+        var optionen = rest.Prepend(richtig).OrderBy(_ => zufall.Next()).ToArray();
         var zeigen = optionen.Select(s => s.Satz).ToArray();
         var frage = art == SatzArt.Fakt ? "Welcher Satz ist ein Fakt?"
                   : art == SatzArt.Meinung ? "Welcher Satz ist eine Meinung?"
                   : "Welcher Satz stimmt nicht?";
         var kat = art == SatzArt.Fakt ? "Fakten erkennen"
                 : art == SatzArt.Meinung ? "Meinungen erkennen" : "Falsches erkennen";
-        return new LeseAufgabe("wahl", null, null, null, frage, zeigen, Array.IndexOf(optionen, fakt),
+        return new LeseAufgabe("wahl", null, null, null, frage, zeigen, Array.IndexOf(optionen, richtig),
             kat, frage + string.Concat(zeigen.Select(o => " | " + o)),
-            false, $"„{fakt.Satz}“ – {fakt.Warum}", null, null);
+            false, $"„{richtig.Satz}“ – {richtig.Warum}", null, null);
     }
 
     public void Rueckmeldung(bool richtig)

@@ -135,17 +135,17 @@ internal class GeldGenerator : ILernQuelle
     /// <summary>Was ist am teuersten?</summary>
     private LeseAufgabe Teurer()
     {
-        var bezahlbar = dinge.Where(d => dinge.Count(x => x.Preis * 3 <= d.Preis) >= 3).ToArray();
-        var teuer = Eins(bezahlbar);
-        var teuerer = dinge.Where(d => d.Preis * 3 <= teuer.Preis)
+        var kandidaten = dinge.Where(d => dinge.Count(x => x.Preis * 3 <= d.Preis) >= 3).ToArray();
+        var teuer = Eins(kandidaten);
+        var billigere = dinge.Where(d => d.Preis * 3 <= teuer.Preis)
             .OrderBy(_ => zufall.Next()).Take(3).ToArray();
         var richtig = teuer.Name;
-        var (optionen, stelle) = Mischen(new[] { teuer }.Concat(teuerer)
+        var (optionen, stelle) = Mischen(new[] { teuer }.Concat(billigere)
             .Select(d => $"{d.Emoji} {Gross(d.Name)}"));
         return new LeseAufgabe("wahl", "⚖️", null, null, "Was ist am teuersten?", optionen, stelle,
             "Preise vergleichen", "Was ist am teuersten?",
             false, $"{Gross(richtig)} kostet etwa {Euro(teuer.Preis)} – die anderen viel weniger: "
-                 + string.Join(", ", teuerer.Select(d => $"{d.Name} etwa {Euro(d.Preis)}")) + ".");
+                 + string.Join(", ", billigere.Select(d => $"{d.Name} etwa {Euro(d.Preis)}")) + ".");
     }
 
     /// <summary>Was ist am günstigsten?</summary>
@@ -165,13 +165,13 @@ internal class GeldGenerator : ILernQuelle
     private LeseAufgabe Leisten()
     {
         var betraege = new[] { 2m, 5m, 10m, 20m, 50m, 100m };
-        decimal u;
+        decimal gespart;
         (string Emoji, string Name, decimal Preis, string Spanne)[] billige;
         (string Emoji, string Name, decimal Preis, string Spanne)[] zuTeuer;
         do
         {
-            u = Eins(betraege);
-            var betrag = u;
+            gespart = Eins(betraege);
+            var betrag = gespart;
             billige = dinge.Where(d => d.Preis <= betrag * 0.8m && d.Preis >= betrag / 10).ToArray();
             zuTeuer = dinge.Where(d => d.Preis >= betrag * 1.5m && d.Preis <= betrag * 40).ToArray();
         } while (billige.Length == 0 || zuTeuer.Length < 3);
@@ -179,9 +179,9 @@ internal class GeldGenerator : ILernQuelle
         var falsch = zuTeuer.OrderBy(_ => zufall.Next()).Take(3).ToArray();
         var (optionen, stelle) = Mischen(new[] { ding }.Concat(falsch)
             .Select(d => $"{d.Emoji} {Gross(d.Name)}"));
-        return new LeseAufgabe("wahl", "🐷", null, $"Du hast {Euro(u)} gespart. 💶",
+        return new LeseAufgabe("wahl", "🐷", null, $"Du hast {Euro(gespart)} gespart. 💶",
             "Was kannst du dir davon kaufen?", optionen, stelle,
-            "Mit Geld planen", $"Du hast {EuroSprechen(u)} gespart. Was kannst du dir davon kaufen?",
+            "Mit Geld planen", $"Du hast {EuroSprechen(gespart)} gespart. Was kannst du dir davon kaufen?",
             false, $"{Gross(ding.Name)} kostet etwa {Euro(ding.Preis)} – das reicht. Zu teuer: "
                  + string.Join(" und ", falsch.Select(d => $"{d.Name} (etwa {Euro(d.Preis)})")) + ".");
     }
@@ -196,7 +196,7 @@ internal class GeldGenerator : ILernQuelle
             zurueck - 1m, zurueck + 2, zurueck + 0.20m, zurueck - 0.20m }
             .Where(f => f > 0 && f != zurueck);
         var (optionen, stelle) = Mischen(new[] { zurueck }.Concat(falsch.OrderBy(_ => zufall.Next()).Take(3))
-            .Select(w => (string)Euro(w)));
+            .Select(w => Euro(w)));
         return new LeseAufgabe("wahl", ding.Emoji, null,
             $"Du kaufst {Akkusativ(ding.Name)} für {Euro(ding.Preis)} und bezahlst mit {Euro(schein)}.",
             "Wie viel Geld bekommst du zurück?", optionen, stelle, "Wechselgeld",

@@ -297,7 +297,7 @@ internal sealed class LerncenterFenster : Form
             ? ChallengeKatalog.Heute(this.name, DateOnly.FromDateTime(DateTime.Now))
             : Array.Empty<ChallengeKatalog.Challenge>();
 
-        var verdient = Heldenleiste.Stufe(welt.Verdient);
+        var stufe = Heldenleiste.Stufe(welt.Verdient);
         var prozent = Math.Max(0, welt.Verdient) % 100;
         var kopf = $"""
         <header class=kopf>
@@ -306,7 +306,7 @@ internal sealed class LerncenterFenster : Form
             <h1>Hallo, {Html(name)}!</h1>
             <div class=chips>
               {(darfLernen
-                  ? $"<span class=chip title='Stufe'>🏅 Stufe {verdient} · {Heldenleiste.TitelFuer(verdient)}"
+                  ? $"<span class=chip title='Stufe'>🏅 Stufe {stufe} · {Heldenleiste.TitelFuer(stufe)}"
                     + $"<i class=stufenbalken><i style='width:{prozent}%'></i></i></span>"
                     + $"<span class='chip stern'>★ {welt.Sterne}</span>"
                   : "")}
@@ -404,7 +404,7 @@ internal sealed class LerncenterFenster : Form
                 </button>
                 """);
             }
-        var lernunter = aktiv
+        var lernenUnterzeile = aktiv
             ? lernen!.GenugFuerHeute ? "Für heute ist genug Bildschirm – morgen kannst du wieder lernen."
               : !lernen.DeckelErreicht ? (maxMinuten > 0
                   ? $"Such dir ein Fach aus – heute bis zu +{maxMinuten} Min. Spielzeit!"
@@ -416,7 +416,7 @@ internal sealed class LerncenterFenster : Form
           <div class=titelzeile>{Zurueck()}<h2>📚 Lernen</h2>{(lernen?.LernSerie > 0
               ? $"<span class=serie>🔥 {lernen.LernSerie} {(lernen.LernSerie == 1 ? "Tag" : "Tage")} in Folge{(lernen.ModuleHeute > 0 ? " · heute geschafft ✓" : "")}</span>"
               : "")}</div>
-          <p class=unterzeile>{Html(lernunter)}{Ohr(lernunter)}</p>
+          <p class=unterzeile>{Html(lernenUnterzeile)}{Ohr(lernenUnterzeile)}</p>
           <div class=faecher>{faecherHtml}</div>
         </section>
         """;
@@ -576,7 +576,7 @@ internal sealed class LerncenterFenster : Form
             }));
         var profilJs = welt.Profil?.Avatar ?? "";
         var farbeJs = welt.Profil?.Farbe ?? "#0E6377";
-        var faecherKnoepfe = lernen == null ? "" : string.Concat(lernen.Dauern.Select(d =>
+        var dauerKnoepfe = lernen == null ? "" : string.Concat(lernen.Dauern.Select(d =>
             {
                 var lohn = lernen.LohnFuer(d);
                 return $"<button class=dauer onclick=\"dauerStart({d})\"><b>{d}</b><small>Minuten</small><span>{(lohn > 0 ? $"+{lohn} Min. Spielzeit" : "nur üben")}</span></button>";
@@ -803,7 +803,7 @@ internal sealed class LerncenterFenster : Form
             <div id=dauerbild class=riesig></div>
             <h3 id=dauertitel></h3>
             <p>Wie lange möchtest du lernen? Länger = mehr Spielzeit!</p>
-            <div class=dauern>{{faecherKnoepfe}}</div>
+            <div class=dauern>{{dauerKnoepfe}}</div>
             <div class=knopfreihe><button class=abbrechen onclick="zu(this)">Abbrechen</button></div>
           </div>
         </div>

@@ -96,12 +96,12 @@ internal class LogikGenerator : ILernQuelle
                 .Concat(Formen.Where(b => !bilder.Contains(b)).OrderBy(_ => zufall.Next()).Take(2))
                 .Distinct().Take(4));
 
-        var wenn = string.Join(" ", bauplan.Select(i => bilder[i]));
+        var baustein = string.Join(" ", bauplan.Select(i => bilder[i]));
         return new LeseAufgabe("wahl", null, null, string.Join(" ", folge) + " ❓",
             "Was kommt als Nächstes?", optionen, index,
             "Muster erkennen", "Schau dir die Reihe genau an. Was kommt als Nächstes?",
             OptionenSindBilder: true,
-            Erklaerung: $"Das Muster wiederholt sich: {wenn}");
+            Erklaerung: $"Das Muster wiederholt sich: {baustein}");
     }
 
     private LeseAufgabe PasstNicht()
@@ -136,7 +136,7 @@ internal class LogikGenerator : ILernQuelle
         for (var i = 0; i < 4; i++) folge.Add(rechne(folge[^1]));
         var naechstes = rechne(folge[^1]);
 
-        var (optionen, index) = Mischen(new[] { naechstes, naechstes + 1, naechstes - 2, naechstes + 10, folge[^1] - -1, naechstes + 2, naechstes - 1 }
+        var (optionen, index) = Mischen(new[] { naechstes, naechstes + 1, naechstes - 2, naechstes + 10, folge[^1] + 1, naechstes + 2, naechstes - 1 }
             .Distinct().Take(4).Select(x => x.ToString()));
 
         return new LeseAufgabe("wahl", null, null, string.Join(", ", folge) + ", ❓",
@@ -186,7 +186,7 @@ internal class LogikGenerator : ILernQuelle
     private LeseAufgabe Vergleich()
     {
         var drei = Namen.OrderBy(_ => zufall.Next()).Take(3).ToArray();
-        var fragen = new (string eigenschaft, string frage, int grosser)[]
+        var fragen = new (string eigenschaft, string frage, int index)[]
         {
             ("größer", "Wer ist am kleinsten?", 2),
             ("größer", "Wer ist am größten?", 0),

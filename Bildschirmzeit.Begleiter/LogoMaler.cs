@@ -21,7 +21,7 @@ internal static class LogoMaler
     public static void Zeichnen(Graphics g, RectangleF bereich)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var spare = g.Save();
+        var zustand = g.Save();
 
         var massstab = Math.Min(bereich.Width, bereich.Height) / 200f;
         g.TranslateTransform(
@@ -101,17 +101,17 @@ internal static class LogoMaler
             g.DrawBezier(stift, 100, 158, 104, 164, 110, 164, 114, 160);
         }
 
-        g.Restore(spare);
+        g.Restore(zustand);
     }
 
     /// <summary>Eine gedrehte Ellipse um ihren Mittelpunkt.</summary>
     private static void Ellipse(Graphics g, Color farbe, float mx, float my, float rx, float ry, float winkel)
     {
-        var spare = g.Save();
+        var zustand = g.Save();
         g.TranslateTransform(mx, my);
         g.RotateTransform(winkel);
         using (var pinsel = new SolidBrush(farbe))
             g.FillEllipse(pinsel, -rx, -ry, 2 * rx, 2 * ry);
-        g.Restore(spare);
+        g.Restore(zustand);
     }
 }

@@ -84,11 +84,11 @@ internal sealed class WeltFenster : Form
         try
         {
             await Browser.Einrichten(browser);
-            var cd = browser.CoreWebView2.Settings;
-            cd.AreDevToolsEnabled = false;
-            cd.AreDefaultContextMenusEnabled = false;
-            cd.IsZoomControlEnabled = false;
-            cd.IsStatusBarEnabled = false;
+            var einstellungen = browser.CoreWebView2.Settings;
+            einstellungen.AreDevToolsEnabled = false;
+            einstellungen.AreDefaultContextMenusEnabled = false;
+            einstellungen.IsZoomControlEnabled = false;
+            einstellungen.IsStatusBarEnabled = false;
             browser.CoreWebView2.WebMessageReceived += (_, e) => Nachricht(e.TryGetWebMessageAsString());
             browser.CoreWebView2.NewWindowRequested += (_, e) => e.Handled = true;
             browser.CoreWebView2.NavigationStarting += (_, e) =>
@@ -276,21 +276,21 @@ internal sealed class WeltFenster : Form
     {
         var s = stand!;
         var gebaut = s.Gebaut.GetValueOrDefault(thema.Id) ?? [];
-        neuGebautVerbrauchen(out var buehne, () => Buehne(thema, gebaut, true, neuGebaut));
-        var fehlt = Heldenleiste.Leiste(s, name, false);
+        NeuGebautVerbrauchen(out var buehne, () => Buehne(thema, gebaut, true, neuGebaut));
+        var kopfleiste = Heldenleiste.Leiste(s, name, false);
 
         var sets = new StringBuilder();
         foreach (var set in thema.Sets)
         {
             var fertigSet = s.Sets.Contains($"{thema.Id}:{set.Id}");
-            var platze = string.Concat(thema.Teile.Where(t => t.Set == set.Id).Select(t => gebaut.Contains(t.Id)
+            var plaetze = string.Concat(thema.Teile.Where(t => t.Set == set.Id).Select(t => gebaut.Contains(t.Id)
                 ? $"<span class=platz title='{Html(t.Name)}'>{t.Bild}</span>"
                 : $"<span class='platz zu'><span class=figur>{t.Bild}</span></span>"));
             sets.Append($"""
                 <div class='set{(fertigSet ? " fertig" : "")}'>
                   <div class=setkopf><span>{set.Bild} {Html(set.Name)}</span>
                     <span class=lohn>{(fertigSet ? "✓ geschafft" : $"+{set.MinutenMit(s.Faktor)} Min.")}</span></div>
-                  <div class=plaetze>{platze}</div>
+                  <div class=plaetze>{plaetze}</div>
                 </div>
                 """);
         }
@@ -300,7 +300,7 @@ internal sealed class WeltFenster : Form
         var trophaeen = Heldenleiste.Trophaeen(s);
 
         return Seite($"""
-            <div id=kopfleiste>{fehlt}</div>
+            <div id=kopfleiste>{kopfleiste}</div>
             <div id=haupt>
               {buehne}
               <div id=laden>
@@ -350,7 +350,7 @@ internal sealed class WeltFenster : Form
     }
 
     /// <summary>Baut mit dem gerade neuen Bauteil und merkt ihn sich danach nicht mehr.</summary>
-    private void neuGebautVerbrauchen(out string html, Func<string> bauen) { html = bauen(); neuGebaut = null; }
+    private void NeuGebautVerbrauchen(out string html, Func<string> bauen) { html = bauen(); neuGebaut = null; }
 
     private string Themenwahl()
     {
@@ -496,13 +496,13 @@ internal sealed class WeltFenster : Form
 
     private string Team()
     {
-        var fehlt = stand is not null ? "<div id=kopfleiste>" + Heldenleiste.Leiste(stand, name, false) + "</div>" : "";
+        var kopfleiste = stand is not null ? "<div id=kopfleiste>" + Heldenleiste.Leiste(stand, name, false) + "</div>" : "";
         if (teamFehler != null && team == null)
-            return Seite($"{fehlt}<div class=wahl><h1>Unser Team</h1><div class=fehler>{Html(teamFehler)}</div>{ZurueckKnopf("Zurück zu meiner Welt")}</div>");
+            return Seite($"{kopfleiste}<div class=wahl><h1>Unser Team</h1><div class=fehler>{Html(teamFehler)}</div>{ZurueckKnopf("Zurück zu meiner Welt")}</div>");
         if (team == null) return Seite("<div class=laden>Dein Team wird geladen …</div>");
         if (!TeamVerbunden)
             return Seite($"""
-                {fehlt}
+                {kopfleiste}
                 <div class=wahl>
                   <h1>Unser Team</h1>
                   <p>Noch seid ihr mit keiner anderen Familie verbunden. Frag deine Eltern – in ihrer App können sie
@@ -544,7 +544,7 @@ internal sealed class WeltFenster : Form
         }
         var erreicht = t.GetProperty("erreichte_wochen").GetInt32();
         return Seite($"""
-            {fehlt}
+            {kopfleiste}
             <div class=wahl>
               <h1>Unser Team</h1>
               <p>{familien}</p>

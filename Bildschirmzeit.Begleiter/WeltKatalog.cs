@@ -1,6 +1,6 @@
 namespace Bildschirmzeit.Begleiter;
 
-/// <summary>Die Themen-Welten zum Bauen: je 12 Teile in 4 Sets und eine Szene (→ KERN-PRODUKT: Welt).
+/// <summary>Die Themen-Welten zum Bauen: je 12 Teile in 4 Sets und eine Szene.
 /// Fehlt eigene Kunst, bleibt die Szene eine schlichte Fläche.</summary>
 internal static class WeltKatalog
 {
