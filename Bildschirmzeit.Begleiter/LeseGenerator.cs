@@ -47,7 +47,7 @@ internal class LeseGenerator : ILernQuelle
 		catch (IOException) { }
 	}
 
-	private static readonly (int Wann, int Min, int Max)[] StufenProKlasse =
+	private static readonly (int Start, int Min, int Max)[] StufenProKlasse =
 	[
 		(1, 0, 3),
 		(3, 2, 5),
@@ -207,13 +207,13 @@ internal class LeseGenerator : ILernQuelle
 	private LeseAufgabe Laut()
 	{
 		string[] schwer = [.. LeseInhalte.VorleseSaetzeSchwer, .. ServerInhalte.VorleseSaetzeSchwer];
-		string[] groesseren = stufe <= 2 ? [.. LeseInhalte.VorleseSaetze.Take(8), .. ServerInhalte.VorleseSaetze] :
+		string[] saetze = stufe <= 2 ? [.. LeseInhalte.VorleseSaetze.Take(8), .. ServerInhalte.VorleseSaetze] :
 			stufe <= 3 ? [.. LeseInhalte.VorleseSaetze.Skip(4).Take(8), .. ServerInhalte.VorleseSaetze] :
 			stufe <= 4 ? [.. LeseInhalte.VorleseSaetze.Skip(8), .. ServerInhalte.VorleseSaetze] :
 			stufe <= 5 ? [.. LeseInhalte.VorleseSaetze.Skip(12), .. ServerInhalte.VorleseSaetze, .. schwer] :
 			schwer;
-		var satz = Zufaellig(groesseren.Where(s => !ServerInhalte.Ausgeblendet.Contains(s)).ToArray() is { Length: > 0 } frei
-			? frei : groesseren);
+		var satz = Zufaellig(saetze.Where(s => !ServerInhalte.Ausgeblendet.Contains(s)).ToArray() is { Length: > 0 } frei
+			? frei : saetze);
 		return new LeseAufgabe("laut", null, null, satz, "Lies den Satz laut vor!",
 			[], 0, "Laut lesen", satz, false);
 	}

@@ -11,8 +11,8 @@ internal class LogikGenerator : ILernQuelle
     private readonly LernStufen stufen;
     private string letzte;
     private readonly Random zufall = new();
-    private readonly List<(string rätsel, string richtig, string[] falsch)> alleRaetsel =
-        ServerInhalte.Mit(Raetsel, ServerInhalte.Raetsel, r => r.rätsel);
+    private readonly List<(string raetsel, string richtig, string[] falsch)> alleRaetsel =
+        ServerInhalte.Mit(Raetsel, ServerInhalte.Raetsel, r => r.raetsel);
 
     public LogikGenerator(int klassenstufe)
     {
@@ -152,7 +152,7 @@ internal class LogikGenerator : ILernQuelle
     private static readonly string[] Tage =
         ["Montag", "Dienstag", "Mittwoch", "Donnerstag", "Freitag", "Samstag", "Sonntag"];
 
-    private static readonly (string rätsel, string richtig, string[] falsch)[] Raetsel =
+    private static readonly (string raetsel, string richtig, string[] falsch)[] Raetsel =
     [
         ("Ich habe Blätter, bin aber kein Baum. Man kann in mir lesen. Was bin ich?", "📕 ein Buch", ["🌳 ein Baum", "🌷 eine Blume"]),
         ("Ich habe Zeiger, aber keine Hände. Was bin ich?", "⏰ eine Uhr", ["🧤 ein Handschuh", "🧭 ein Kompass"]),
@@ -168,7 +168,7 @@ internal class LogikGenerator : ILernQuelle
 
     private LeseAufgabe RaetselAufgabe()
     {
-        var (rätsel, antwort, falsch) = Eins(alleRaetsel);
+        var (raetsel, antwort, falsch) = Eins(alleRaetsel);
 
         // die richtige Antwort, die falschen dieses Rätsels
         // und dazu eine richtige Antwort eines anderen Rätsels
@@ -178,9 +178,9 @@ internal class LogikGenerator : ILernQuelle
             .Take(1);
         var (optionen, index) = Mischen(falsch.Concat(quelle).Prepend(antwort));
 
-        return new LeseAufgabe("wahl", "🤔", null, rätsel,
+        return new LeseAufgabe("wahl", "🤔", null, raetsel,
             "Was ist die Lösung?", optionen, index,
-            "Rätsel", rätsel, OptionenSindBilder: false);
+            "Rätsel", raetsel, OptionenSindBilder: false);
     }
 
     private LeseAufgabe Vergleich()

@@ -32,7 +32,7 @@ internal static class ServerInhalte
     public static List<FaktSatz> FaktenSaetze { get; private set; } = [];
     public static List<EnglischWort> EnglischWoerter { get; private set; } = [];
     public static List<(string En, string De)> EnglischSaetze { get; private set; } = [];
-    public static List<(string rätsel, string richtig, string[] falsch)> Raetsel { get; private set; } = [];
+    public static List<(string raetsel, string richtig, string[] falsch)> Raetsel { get; private set; } = [];
     public static List<(string Emoji, string Name, decimal Preis, string Spanne)> GeldDinge { get; private set; } = [];
     public static List<BildWort> Woerter { get; private set; } = [];
     public static List<LueckenSatz> Luecken { get; private set; } = [];

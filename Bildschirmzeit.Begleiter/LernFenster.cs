@@ -31,7 +31,7 @@ internal sealed class LernFenster : Form
     private readonly Panel fertigFlaeche;
     private readonly int dauer;                                               // Minuten
     private bool IstLesen => fach != "mathe";
-    private int ZielSekunden => dauer * LautMindestAnteil;
+    private int ZielSekunden => dauer * 60;
     private int Quote => aufgaben == 0 ? 0 : richtig * 100 / aufgaben;
     private readonly System.Collections.Generic.Dictionary<string, int> fehler = [];
     private DateTime letzteEingabe = DateTime.UtcNow;
@@ -225,7 +225,7 @@ internal sealed class LernFenster : Form
         if (e.KeyCode >= Keys.D0 && e.KeyCode <= Keys.D9)
             Taste(((char)('0' + (e.KeyCode - Keys.D0))).ToString());
         else if (e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9)
-            Taste(((char)('0' + ((int)e.KeyCode - (int)Keys.NumPad0))).ToString());
+            Taste(((char)('0' + (e.KeyCode - Keys.NumPad0))).ToString());
         else if (e.KeyCode == Keys.Back) Taste("⌫");
         else if (e.KeyCode == Keys.Enter || e.KeyCode == Keys.Return) Taste("OK");
         else { base.OnKeyDown(e); return; }
@@ -646,7 +646,7 @@ internal sealed class LernFenster : Form
         {
             vorleser?.Stoppen();
             AnSeite(new { mikro = "gleich", rueck = "Lies den Satz gleich laut vor!", art = "info" });
-            Spaeter(SchnellMs, ZuhoerenStarten);
+            Spaeter(1200, ZuhoerenStarten);
         }
     }
 
@@ -819,7 +819,7 @@ internal sealed class LernFenster : Form
     // ===================================================================
 
     private void Sekunde()
-    { var eben = TimeSpan.FromSeconds(IstLesen ? 150 : LautMindestAnteil); if (ContainsFocus && DateTime.UtcNow - letzteEingabe < eben && DateTime.UtcNow >= zaehlPauseBis && einleitungOffen is false) aktiveSekunden++;
+    { var eben = TimeSpan.FromSeconds(IstLesen ? 150 : 60); if (ContainsFocus && DateTime.UtcNow - letzteEingabe < eben && DateTime.UtcNow >= zaehlPauseBis && einleitungOffen is false) aktiveSekunden++;
 
       ZuhoerenTakt();
       Anzeigen(); if (!wartet && hoerSekunden < 0) PruefenObFertig(); }
@@ -834,12 +834,12 @@ internal sealed class LernFenster : Form
       sterneZahl.Text = richtig.ToString();
       var gut = Quote >= MindestQuote;
       quoteText.Text = aufgaben == 0 ? "" : $"{Quote} % richtig";
-      quoteText.ForeColor = gut ? Color.FromArgb(46, 125, MindestQuote) : Color.FromArgb(163, 82, 0);
+      quoteText.ForeColor = gut ? Color.FromArgb(46, 125, 50) : Color.FromArgb(163, 82, 0);
       quoteText.BackColor = aufgaben == 0 ? Stil.Hintergrund : gut ? Color.FromArgb(226, 243, 227) : Color.FromArgb(255, 239, 217);
       var bisher = Math.Min(aktiveSekunden, ZielSekunden);
-      fortschrittFuellung.Width = Math.Max(RatenPauseSekunden, fortschrittSpur.Width * bisher / Math.Max(1, ZielSekunden));
+      fortschrittFuellung.Width = Math.Max(20, fortschrittSpur.Width * bisher / Math.Max(1, ZielSekunden));
       fortschrittFuellung.Invalidate();
-      var minuten = (ZielSekunden - bisher + LautMindestAnteil - 1) / LautMindestAnteil;
+      var minuten = (ZielSekunden - bisher + 60 - 1) / 60;
       var lohn = stand.LohnFuer(dauer);
       var teilLohn = TeilLohn();
       var nachher = lohn <= 0
@@ -854,7 +854,7 @@ internal sealed class LernFenster : Form
     // angefangene Lernzeit: wird beim Schließen gutgeschrieben, wenn mindestens fünf Minuten
     // aktiv gelernt und die Hälfte richtig beantwortet wurde
     private int TeilMinuten => aktiveSekunden >= 300 && aufgaben != 0 && Quote >= MindestQuote
-        ? Math.Min(dauer, (aktiveSekunden + 5) / LautMindestAnteil) : 0;
+        ? Math.Min(dauer, (aktiveSekunden + 5) / 60) : 0;
     private int TeilLohn() => TeilMinuten == 0 ? 0 : stand.LohnFuer(TeilMinuten);
 
     protected override void OnFormClosing(FormClosingEventArgs e)
