@@ -85,11 +85,11 @@ public class LernenTests(Begleitung b) : IClassFixture<Begleitung>
                 if (n["einleitung"] != null) seite.Empfangen("""{"a":"los"}""");
                 if (n["rueck"]?.GetValue<string>() is { Length: > 0 } && n["art"]?.GetValue<string>() is "gut" or "fast")
                     Rueck.Add(n["art"] + (n["hilfe"] != null ? "+hilfe" : ""));
-                if (n["zeige"] is JsonObject a && antworten < 5)
+                if (n["zeige"] is JsonObject aufgabe && antworten < 5)
                 {
-                    Assert.Equal("wahl", (string?)a["Art"]);
-                    var optionen = a["Optionen"]!.AsArray().Count;
-                    var richtig = (int)a["Richtig"]!;
+                    Assert.Equal("wahl", (string?)aufgabe["Art"]);
+                    var optionen = aufgabe["Optionen"]!.AsArray().Count;
+                    var richtig = (int)aufgabe["Richtig"]!;
                     Assert.InRange(richtig, 0, optionen - 1);
                     Antworten(() => seite.Empfangen(JsonSerializer.Serialize(
                         new { a = "antwort", i = antworten < 4 ? richtig : (richtig + 1) % optionen })));

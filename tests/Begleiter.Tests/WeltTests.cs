@@ -4,7 +4,7 @@ using Bildschirmzeit.Gemeinsam;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-namespace Bildschirmzeit.Tests;
+namespace Bildschirmzeit.Begleiter.Tests;
 
 public class WeltTests
 {

@@ -45,7 +45,7 @@ public sealed class AktualisierungTests : IAsyncLifetime
         Aktualisierung.Seite = server.Urls.First() + "/updates/";
         await begleiter.StartAsync(default);
         rohr = new NamedPipeClientStream(".", Leitung.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await rohr.ConnectAsync(5000);
+        await rohr.ConnectAsync(Leitung.VerbindungsTimeoutMs);
         leser = new StreamReader(rohr);
         while (!begleiter.Verbunden)
             await Task.Delay(10);
@@ -74,8 +74,7 @@ public sealed class AktualisierungTests : IAsyncLifetime
         await Senden(new Meldung(MeldungsArt.UpdateSuchen));
         Assert.Equal("Update wird geladen", await Hinweis());
         Assert.Equal("Tendaroo wird aktualisiert", await Hinweis());
-        var zeile = await CmdZeile();
-        Assert.Contains($"Tendaroo-Setup-{Neu}.exe /VERYSILENT", zeile);
+        Assert.Contains($"Tendaroo-Setup-{Neu}.exe /VERYSILENT", await CmdZeile());
         Assert.Equal("neu", File.ReadAllText(Datenordner.Datei($"update/Tendaroo-Setup-{Neu}.exe")));
     }
 

@@ -127,7 +127,7 @@ internal sealed class Kind : IDisposable
     public static async Task<Kind> Verbinden()
     {
         var kind = new Kind();
-        await kind.rohr.ConnectAsync(5000);
+        await kind.rohr.ConnectAsync(Leitung.VerbindungsTimeoutMs);
         _ = Task.Run(async () =>
         {
             using var leser = new StreamReader(kind.rohr);

@@ -36,7 +36,7 @@ public sealed class ZeitwaechterTests : IAsyncLifetime
     {
         await begleiter.StartAsync(default);
         rohr = new NamedPipeClientStream(".", Leitung.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await rohr.ConnectAsync(5000);
+        await rohr.ConnectAsync(Leitung.VerbindungsTimeoutMs);
         schreiber = new StreamWriter(rohr) { AutoFlush = true };
         var leser = new StreamReader(rohr);
         _ = Task.Run(async () =>
