@@ -161,7 +161,7 @@ public sealed class AktualisierungTests : IAsyncLifetime
 
     private async Task<string> CmdZeile()
     {
-        for (var i = 0; i < 500 && !File.Exists(Cmd); i++)
+        for (var i = 0; i < 500 && !(File.Exists(Cmd) && new FileInfo(Cmd).Length > 0); i++)
             await Task.Delay(20);
         return File.ReadAllText(Cmd);
     }
