@@ -2,7 +2,6 @@ namespace Bildschirmzeit.Begleiter;
 
 internal sealed class AnfrageFenster : Form
 {
-    private static readonly Color Petrol = Stil.Petrol;
     private static readonly Color Leise = Color.FromArgb(89, 98, 109);
 
     public AnfrageFenster(Action<int, string> senden)
@@ -71,7 +70,7 @@ internal sealed class AnfrageFenster : Form
             Location = new Point(260, 250),
             Size = new Size(100, 40),
             FlatStyle = FlatStyle.Flat,
-            BackColor = Petrol,
+            BackColor = Stil.Petrol,
             ForeColor = Color.White
         };
         absenden.FlatAppearance.BorderSize = 0;
