@@ -8,7 +8,7 @@ using Bildschirmzeit.Gemeinsam;
 namespace Bildschirmzeit.Begleiter.Tests;
 
 /// <summary>
-/// Ein Begleiter, wie das Programm ihn startet (BegleiterKontext auf eigener Oberflächen-Faden), und ein
+/// Ein Begleiter, wie das Programm ihn startet (BegleiterKontext auf eigenem Oberflächen-Faden), und ein
 /// falscher Dienst am Rohr Leitung.Name, der Befehle schickt und die Meldungen sammelt. Daten im Temp-Ordner.
 /// Einer für den ganzen Lauf: ein zweiter Begleiter griffe sich sonst die Verbindung des falschen Dienstes.
 /// </summary>
@@ -25,11 +25,11 @@ public sealed class Begleitung : IDisposable
     private static Control bote = null!;
     internal static BegleiterKontext Kontext = null!;
 
-    /// <summary>Ausnahmen, die auf der Oberflächen-Faden unbehandelt blieben.</summary>
+    /// <summary>Ausnahmen, die auf dem Oberflächen-Faden unbehandelt blieben.</summary>
     public static readonly ConcurrentBag<Exception> Fehler = new();
 
     // Mono schickt alle Posts jedes WindowsFormsSynchronizationContext an den Faden, der ihn als erster anlegt:
-    // das muss die des Begleiters sein, vor jedem Test, der selbst Fenster anlegt.
+    // das muss der des Begleiters sein, vor jedem Test, der selbst Fenster anlegt.
     [ModuleInitializer]
     internal static void Vorab() => _ = new Begleitung();
 
@@ -101,7 +101,7 @@ public sealed class Begleitung : IDisposable
     public T Auf<T>(Func<T> f) => (T)bote.Invoke(f);
     public void Auf(Action a) => bote.Invoke(a);
 
-    /// <summary>Wartet, bis die Bedingung (auf der Oberflächen-Faden geprüft) gilt.</summary>
+    /// <summary>Wartet, bis die Bedingung (auf dem Oberflächen-Faden geprüft) gilt.</summary>
     public void Warten(Func<bool> bedingung, string was, int ms = 10000)
     {
         var bis = DateTime.UtcNow.AddMilliseconds(ms);
